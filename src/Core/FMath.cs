@@ -34,6 +34,7 @@ namespace BeltaLin.Core
 
         public static float Sin(float a) { return (float)Math.Sin(a); }
         public static float Cos(float a) { return (float)Math.Cos(a); }
+        public static float Abs(float a) { return Math.Abs(a); }
         public static float Sqrt(float a) { return (float)Math.Sqrt(a); }
         /// <summary>
         /// Squares are taken in double to avoid float overflow for large inputs.

@@ -12,6 +12,7 @@ public sealed class Pose
     public const int LEFT_LEG = 4;
     public const int RIGHT_LEG = 5;
     public const int PART_COUNT = 6;
+    public const int ARM_L = LEFT_ARM, ARM_R = RIGHT_ARM, LEG_L = LEFT_LEG, LEG_R = RIGHT_LEG;
 
     public static readonly string[] PART_NAMES =
         { "torso", "head", "leftArm", "rightArm", "leftLeg", "rightLeg" };

@@ -1186,7 +1186,7 @@ namespace BeltaLin.Core
             // The game must call ResolveDiveImpact afterwards. A dive that hit no one then causes
             // a 3 s hard knockdown.
             hasUsedRocketPunchInAir = false; vel = new Vec3(); awaitingDiveResolution = true;
-            var e = EmitEvent(obstacle ? EventType.DiveMapImpact : EventType.DiveIdle);
+            var e = EmitEvent(obstacle ? EventType.DiveObstacle : EventType.DiveImpact);
             e.value = intensity; e.position = point.Copy();
         }
 
