@@ -99,6 +99,7 @@ namespace UnityEngine
         {
             if (sleeping) return;
             if (useGravity) velocity += Physics.Gravity * dt;
+            Vector3 arrival = velocity;
 
             List<Collider> own = new List<Collider>();
             List<Collider> others = new List<Collider>();
@@ -130,7 +131,7 @@ namespace UnityEngine
                 if (this == null || !gameObject.activeInHierarchy) return;
                 Rigidbody other = pair.Key != null ? pair.Key.attachedRigidbody : null;
                 Collision collision = new Collision(pair.Key, new[] { pair.Value },
-                    velocity - (other != null ? other.linearVelocity : Vector3.zero));
+                    arrival - (other != null ? other.linearVelocity : Vector3.zero));
                 gameObject.SendMessageToBehaviours(before.Contains(pair.Key) ? "OnCollisionStay" : "OnCollisionEnter", collision);
             }
 
