@@ -34,7 +34,7 @@ namespace BeltaLin.Tests
         public static int Count(List<Event> events, EventType type) { return events.Count(e => e.type == type); }
     }
 
-    public class SimTests
+    public class CoreSimTests
     {
         private static List<Event> Run(Sim sim, Input input, SimEnvironment env, int ticks)
         {

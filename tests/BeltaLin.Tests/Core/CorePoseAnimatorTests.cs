@@ -3,7 +3,7 @@ using Xunit;
 
 namespace BeltaLin.Tests
 {
-    public class PoseAnimatorTests
+    public class CorePoseAnimatorTests
     {
         [Fact]
         public void ALimpBodyIsPosedFromTheRagdollUntilItRecovers()

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace BeltaLin.Tests
 {
-    public class ButtonsTests
+    public class CoreButtonsTests
     {
         [Fact]
         public void ShortReleaseIsATapAndLongerHoldIsACharge()
