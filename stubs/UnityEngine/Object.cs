@@ -117,6 +117,16 @@ namespace UnityEngine
 
         public bool CompareTag(string value) { return tag == value; }
 
+        /// <summary>The first live, active GameObject with the name; null if there is none.</summary>
+        public static GameObject Find(string name)
+        {
+            foreach (GameObject go in FindAll<GameObject>())
+            {
+                if (go.name == name && go.activeInHierarchy) { return go; }
+            }
+            return null;
+        }
+
         /// <summary>Turns the object on or off; behaviours waking into an active hierarchy get their Awake.</summary>
         public void SetActive(bool value)
         {
