@@ -144,7 +144,7 @@ namespace BeltaLin
         /// <summary>
         /// Before loading finishes, up to 32 requests are queued and any beyond that are dropped.
         /// </summary>
-        internal static void Play(string name, Vector3 at, float volume, float pitch = 1f)
+        internal static void Play(string name, Vector3 at, float volume = 1f, float pitch = 1f)
         {
             if (!loaded)
             {
