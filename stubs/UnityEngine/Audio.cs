@@ -28,16 +28,14 @@ namespace UnityEngine
         private static readonly int[] Mpeg2Layer3Kbps = { 0, 8, 16, 24, 32, 40, 48, 56, 64, 80, 96, 112, 128, 144, 160 };
         private static readonly int[] Mpeg1Rates = { 44100, 48000, 32000 };
 
-        private AudioClip(string name, int samples, int frequency)
+        private AudioClip(string name, float length)
         {
             this.name = name;
-            this.samples = samples;
-            this.frequency = frequency;
+            this.length = length;
         }
 
-        public int samples { get; }
-        public int frequency { get; }
-        public float length => frequency > 0 ? (float)samples / frequency : 0f;
+        /// <summary>The sound's length in seconds.</summary>
+        public float length { get; }
 
         /// <summary>
         /// Reads an MP3 (Layer III) stream: skips an ID3v2 tag, then walks the frame headers to
@@ -50,7 +48,8 @@ namespace UnityEngine
             {
                 at = 10 + ((data[6] & 0x7f) << 21 | (data[7] & 0x7f) << 14 | (data[8] & 0x7f) << 7 | (data[9] & 0x7f));
             }
-            int samples = 0, frequency = 0;
+            int samples = 0;
+            double seconds = 0;
             while (at + 4 <= data.Length)
             {
                 int version = (data[at + 1] >> 3) & 3, layer = (data[at + 1] >> 1) & 3;
@@ -68,11 +67,11 @@ namespace UnityEngine
                 int perFrame = mpeg1 ? 1152 : 576;
                 int frameBytes = perFrame / 8 * kbps * 1000 / rate + ((data[at + 2] >> 1) & 1);
                 samples += perFrame;
-                frequency = rate;
+                seconds += (double)perFrame / rate;
                 at += frameBytes;
             }
             if (samples == 0) { throw new InvalidOperationException("No MPEG audio frames in " + name); }
-            return new AudioClip(name, samples, frequency);
+            return new AudioClip(name, (float)seconds);
         }
     }
 

@@ -14,8 +14,7 @@ namespace UnityEngine
         public static float time => (float)timeAsDouble;
         public static double timeAsDouble { get; internal set; }
         public static float unscaledTime => (float)timeAsDouble;
-        public static float fixedTime => (float)fixedTimeAsDouble;
-        public static double fixedTimeAsDouble { get; internal set; }
+        internal static double fixedTimeAsDouble { get; set; }
         public static int frameCount { get; internal set; }
     }
 

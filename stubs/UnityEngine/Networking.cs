@@ -17,14 +17,11 @@ namespace UnityEngine.Networking
 {
     public sealed class UnityWebRequestAsyncOperation : AsyncOperation
     {
-        internal UnityWebRequestAsyncOperation(UnityWebRequest request) { webRequest = request; }
-
-        public UnityWebRequest webRequest { get; }
     }
 
     public class DownloadHandler
     {
-        public byte[] data { get; internal set; }
+        internal byte[] data { get; set; }
     }
 
     /// <summary>Receives a sound file; GetContent decodes it into a clip named after the file.</summary>
@@ -85,7 +82,7 @@ namespace UnityEngine.Networking
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
             if (_operation != null) { throw new InvalidOperationException("UnityWebRequest has already been sent"); }
-            _operation = new UnityWebRequestAsyncOperation(this);
+            _operation = new UnityWebRequestAsyncOperation();
             Pending.Add(this);
             return _operation;
         }

@@ -48,8 +48,7 @@ namespace UnityEngine
         public static void DontDestroyOnLoad(Object target)
         {
             if (IsNull(target)) { return; }
-            Object root = target is Component c ? c.gameObject.transform.root.gameObject : target is GameObject g ? g.transform.root.gameObject : target;
-            root.keptOnLoad = true;
+            target.keptOnLoad = true;
         }
 
         // Ends the object; GameObject and Component add their own teardown.
@@ -114,8 +113,6 @@ namespace UnityEngine
                 return _activeSelf && !dying && (parent == null || parent.gameObject.activeInHierarchy);
             }
         }
-
-        public bool CompareTag(string value) { return tag == value; }
 
         /// <summary>The first live, active GameObject with the name; null if there is none.</summary>
         public static GameObject Find(string name)
@@ -183,7 +180,7 @@ namespace UnityEngine
             return null;
         }
 
-        public T[] GetComponents<T>()
+        internal T[] GetComponents<T>()
         {
             var found = new List<T>();
             foreach (Component c in _components)
@@ -273,10 +270,8 @@ namespace UnityEngine
         public string tag { get { return owner.tag; } set { owner.tag = value; } }
         public override string name { get { return owner != null ? owner.name : base.name; } set { if (owner != null) { owner.name = value; } else { base.name = value; } } }
 
-        public bool CompareTag(string value) { return owner.tag == value; }
         public T GetComponent<T>() { return owner.GetComponent<T>(); }
         public Component GetComponent(Type type) { return owner.GetComponent(type); }
-        public T[] GetComponents<T>() { return owner.GetComponents<T>(); }
         public T GetComponentInChildren<T>(bool includeInactive = false) { return owner.GetComponentInChildren<T>(includeInactive); }
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) { return owner.GetComponentsInChildren<T>(includeInactive); }
         public T GetComponentInParent<T>(bool includeInactive = false) { return owner.GetComponentInParent<T>(includeInactive); }
@@ -370,12 +365,7 @@ namespace UnityEngine
             return coroutine;
         }
 
-        public void StopCoroutine(Coroutine coroutine)
-        {
-            if (coroutine != null && coroutines.Remove(coroutine)) { coroutine.Stop(); }
-        }
-
-        public void StopAllCoroutines()
+        private void StopAllCoroutines()
         {
             foreach (Coroutine c in coroutines.ToArray()) { c.Stop(); }
             coroutines.Clear();
@@ -443,9 +433,6 @@ namespace UnityEngine
         public Vector3 localScale { get; set; } = Vector3.one;
 
         public Transform parent { get { return _parent; } set { SetParent(value, true); } }
-        public Transform root => _parent == null ? this : _parent.root;
-        public int childCount => Children.Count;
-        public Transform GetChild(int index) { return Children[index]; }
 
         public Vector3 position
         {
@@ -459,15 +446,10 @@ namespace UnityEngine
             set { localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value; }
         }
 
-        public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value); } }
-        public Vector3 localEulerAngles { get { return localRotation.eulerAngles; } set { localRotation = Quaternion.Euler(value); } }
-
         /// <summary>The world scale: the local scales multiplied up the hierarchy (rotation ignored).</summary>
         public Vector3 lossyScale => _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);
 
-        public Vector3 forward { get { return rotation * Vector3.forward; } set { rotation = Quaternion.LookRotation(value); } }
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
+        public Vector3 forward => rotation * Vector3.forward;
 
         public void SetParent(Transform newParent) { SetParent(newParent, true); }
 
@@ -514,9 +496,6 @@ namespace UnityEngine
             Vector3 v = Quaternion.Inverse(localRotation) * (inParent - localPosition);
             return new Vector3(Div(v.x, localScale.x), Div(v.y, localScale.y), Div(v.z, localScale.z));
         }
-
-        public Vector3 TransformDirection(Vector3 d) { return rotation * d; }
-        public Vector3 InverseTransformDirection(Vector3 d) { return Quaternion.Inverse(rotation) * d; }
 
         /// <summary>True for this transform itself and for any of its descendants.</summary>
         public bool IsChildOf(Transform other)

@@ -34,7 +34,7 @@ namespace UnityEngine
             {
                 foreach (Camera c in FindAll<Camera>())
                 {
-                    if (c.isActiveAndEnabled && c.CompareTag("MainCamera")) { return c; }
+                    if (c.isActiveAndEnabled && c.tag == "MainCamera") { return c; }
                 }
                 return null;
             }
@@ -136,8 +136,8 @@ namespace UnityEngine
             }
         }
 
-        public int vertexCount => _vertices.Length;
-        public Vector3[] normals { get { return (Vector3[])_normals.Clone(); } set { _normals = (Vector3[])value.Clone(); } }
+        /// <summary>The normals RecalculateNormals computed.</summary>
+        public Vector3[] normals => (Vector3[])_normals.Clone();
 
         public Vector2[] uv
         {
