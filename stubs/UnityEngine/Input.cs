@@ -16,13 +16,8 @@ namespace UnityEngine.InputSystem
         private bool _held;
         private bool _wasPressed;
 
-        public ButtonControl(string name)
-        {
-            this.name = name;
-            All.Add(this);
-        }
+        internal ButtonControl() { All.Add(this); }
 
-        public string name { get; }
         public bool isPressed { get; private set; }
         public bool wasPressedThisFrame => isPressed && !_wasPressed;
         public bool wasReleasedThisFrame => !isPressed && _wasPressed;
@@ -42,14 +37,12 @@ namespace UnityEngine.InputSystem
         {
             foreach (ButtonControl c in All) { c._held = c._wasPressed = c.isPressed = false; }
         }
-
-        public override string ToString() { return name; }
     }
 
     /// <summary>A keyboard key; keyCode is the key as IMGUI events name it.</summary>
     public class KeyControl : ButtonControl
     {
-        public KeyControl(string name, KeyCode keyCode) : base(name) { this.keyCode = keyCode; }
+        internal KeyControl(KeyCode keyCode) { this.keyCode = keyCode; }
 
         public KeyCode keyCode { get; }
     }
@@ -58,8 +51,8 @@ namespace UnityEngine.InputSystem
     {
         public static Keyboard current { get; } = new Keyboard();
 
-        public KeyControl f8Key { get; } = new KeyControl("f8", KeyCode.F8);
-        public KeyControl gKey { get; } = new KeyControl("g", KeyCode.G);
+        public KeyControl f8Key { get; } = new KeyControl(KeyCode.F8);
+        public KeyControl gKey { get; } = new KeyControl(KeyCode.G);
 
         internal IEnumerable<KeyControl> Keys => new[] { f8Key, gKey };
     }
@@ -68,7 +61,7 @@ namespace UnityEngine.InputSystem
     {
         public static Mouse current { get; } = new Mouse();
 
-        public ButtonControl leftButton { get; } = new ButtonControl("leftButton");
-        public ButtonControl rightButton { get; } = new ButtonControl("rightButton");
+        public ButtonControl leftButton { get; } = new ButtonControl();
+        public ButtonControl rightButton { get; } = new ButtonControl();
     }
 }

@@ -101,7 +101,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get; }
-        public GameObject gameObject => this;
         public string tag { get; set; } = "Untagged";
         public bool activeSelf => _activeSelf;
 
@@ -294,16 +293,11 @@ namespace UnityEngine
     /// <summary>A running coroutine, as StartCoroutine returns it.</summary>
     public sealed class Coroutine
     {
-        internal readonly MonoBehaviour owner;
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal object waitingOn;
         internal bool finished;
 
-        internal Coroutine(MonoBehaviour owner, IEnumerator routine)
-        {
-            this.owner = owner;
-            stack.Push(routine);
-        }
+        internal Coroutine(IEnumerator routine) { stack.Push(routine); }
 
         /// <summary>
         /// Runs the routine to its next yield unless it still waits on an operation. A yielded
@@ -359,7 +353,7 @@ namespace UnityEngine
         {
             if (routine == null) { throw new ArgumentNullException(nameof(routine)); }
             if (!isActiveAndEnabled) { throw new InvalidOperationException("Coroutine couldn't be started because " + name + " is inactive"); }
-            var coroutine = new Coroutine(this, routine);
+            var coroutine = new Coroutine(routine);
             coroutines.Add(coroutine);
             coroutine.Step();
             return coroutine;
