@@ -172,7 +172,9 @@ namespace UnityEngine
 
         // The least signed distance from any point of segment p0-p1 to the surface, and where on the
         // segment (0..1) it is; golden-section search, as that distance is convex along the segment.
-        public float Distance(Vector3 p0, Vector3 p1, out float at)
+        // A segment lying along a face is nearest over a stretch: with middle, at is the stretch's
+        // middle (within 1e-4 of the least), so the normal there is the face's and not an edge's.
+        public float Distance(Vector3 p0, Vector3 p1, out float at, bool middle = true)
         {
             at = 0f;
             Vector3 seg = p1 - p0;
@@ -180,7 +182,7 @@ namespace UnityEngine
             const float G = 0.618034f;
             float lo = 0f, hi = 1f, m1 = 1f - G, m2 = G;
             float f1 = Distance(p0 + seg * m1, out _, out _), f2 = Distance(p0 + seg * m2, out _, out _);
-            for (int i = 0; i < 36; i++)
+            for (int i = 0; i < 32; i++)
             {
                 if (f1 <= f2)
                 {
@@ -196,7 +198,23 @@ namespace UnityEngine
                 }
             }
             at = (lo + hi) * 0.5f;
-            return Distance(p0 + seg * at, out _, out _);
+            if (!middle) return Math.Min(f1, f2);
+            float least = Math.Min(f1, f2);
+            float first = Edge(p0, seg, least + 1e-4f, at, 0f), last = Edge(p0, seg, least + 1e-4f, at, 1f);
+            at = (first + last) * 0.5f;
+            return least;
+        }
+
+        // Bisects from inner (within level) towards outer for where the distance rises past level.
+        private float Edge(Vector3 p0, Vector3 seg, float level, float inner, float outer)
+        {
+            if (Distance(p0 + seg * outer, out _, out _) <= level) return outer;
+            for (int i = 0; i < 16; i++)
+            {
+                float mid = (inner + outer) * 0.5f;
+                if (Distance(p0 + seg * mid, out _, out _) <= level) inner = mid; else outer = mid;
+            }
+            return inner;
         }
 
         // Half the width of the box measured along unit direction n.

@@ -120,7 +120,7 @@ namespace UnityEngine
             foreach (Collider c in Candidates(layerMask, queryTriggerInteraction))
             {
                 Shape shape = c.WorldShape();
-                if (shape.Touches(query.min, query.max, 0f) && shape.Distance(start, end, out _) - radius <= 0f) return true;
+                if (shape.Touches(query.min, query.max, 0f) && shape.Distance(start, end, out _, false) - radius <= 0f) return true;
             }
             return false;
         }
@@ -182,7 +182,7 @@ namespace UnityEngine
             bool withStart, out RaycastHit hit)
         {
             hit = default;
-            float Gap(float s) => shape.Distance(p0 + dir * s, p1 + dir * s, out _) - radius;
+            float Gap(float s) => shape.Distance(p0 + dir * s, p1 + dir * s, out _, false) - radius;
             float start = shape.Distance(p0, p1, out float at) - radius;
             if (start <= 0f)
             {
@@ -206,7 +206,7 @@ namespace UnityEngine
             // The gap is convex in the travel: find its least value, then the first travel reaching zero.
             const float G = 0.618034f;
             float a = 0f, b = end, m1 = b - G * b, m2 = G * b, f1 = Gap(m1), f2 = Gap(m2);
-            for (int i = 0; i < 40; i++)
+            for (int i = 0; i < 34; i++)
             {
                 if (f1 <= f2) { b = m2; m2 = m1; f2 = f1; m1 = b - G * (b - a); f1 = Gap(m1); }
                 else { a = m1; m1 = m2; f1 = f2; m2 = a + G * (b - a); f2 = Gap(m2); }
