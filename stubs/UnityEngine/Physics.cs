@@ -54,7 +54,6 @@ namespace UnityEngine
         public Vector3 relativeVelocity { get; }
         public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
         public GameObject gameObject => collider != null ? collider.gameObject : null;
-        public Transform transform => collider != null ? collider.transform : null;
         public int contactCount => points.Length;
         public ContactPoint[] contacts => (ContactPoint[])points.Clone();
 
@@ -80,12 +79,6 @@ namespace UnityEngine
             Sweep(origin, origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction, false);
             hitInfo = found.Count > 0 ? found[0] : default;
             return found.Count > 0;
-        }
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
-            int layerMask = ~0, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
         }
 
         public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results,
