@@ -65,8 +65,8 @@ namespace BeltaLin.Example
 
             // A crate straight ahead within punch range, a fish to the right, a wall further ahead.
             var crate = new GameObject("Crate");
-            crate.transform.position = new Vector3(0f, 0.5f, 2.2f);
-            crate.AddComponent<BoxCollider>().size = Vector3.one;
+            crate.transform.position = new Vector3(0f, 0.2f, 2.2f);
+            crate.AddComponent<BoxCollider>().size = Vector3.one * 0.4f;
             scene.Crate = crate.AddComponent<Rigidbody>();
             var fish = new GameObject("Fish");
             fish.transform.position = new Vector3(2.4f, 1.2f, 0f);
