@@ -63,6 +63,7 @@ namespace BeltaLin
         private readonly List<Vector3> contactPoints = new List<Vector3>(8);
         private readonly RaycastHit[] groundHits = new RaycastHit[48];
         private readonly RaycastHit[] travelHits = new RaycastHit[48];
+        private readonly Collider[] liftedOverlaps = new Collider[48];
         private readonly Sim sim = new Sim();
         private readonly Buttons buttons = new Buttons();
         private readonly PoseAnimator animator = new PoseAnimator();
@@ -667,9 +668,9 @@ namespace BeltaLin
                             Vector3 liftedP0 = p0 + stepOffset;
                             Vector3 liftedP1 = p1 + stepOffset;
                             // The capsule raised by StepHeight·scale must not already overlap
-                            // anything, or there is no room to stand on the ledge.
-                            if (!Physics.CheckCapsule(liftedP0, liftedP1, sweepRadius, ~0,
-                                    QueryTriggerInteraction.Ignore))
+                            // anything but the player's own colliders, or there is no room to
+                            // stand on the ledge.
+                            if (!OverlapsOtherCollider(liftedP0, liftedP1, sweepRadius))
                             {
                                 // A horizontal sweep from the raised capsule over the same stride
                                 // must be clear. Only then is the hit treated as a climbable step
@@ -792,6 +793,21 @@ namespace BeltaLin
             // ignored by every probe.
             return collider != null && player != null &&
                    (collider.transform == player.transform || collider.transform.IsChildOf(player.transform));
+        }
+
+        private bool OverlapsOtherCollider(Vector3 p0, Vector3 p1, float radius)
+        {
+            int count = Physics.OverlapCapsuleNonAlloc(p0, p1, radius, liftedOverlaps, ~0,
+                QueryTriggerInteraction.Ignore);
+            for (int i = 0; i < count; i++)
+            {
+                if (!IsOwnCollider(liftedOverlaps[i]))
+                {
+                    return true;
+                }
+            }
+
+            return false;
         }
 
         internal bool IsPlayerCollider(Collider collider)

@@ -106,16 +106,18 @@ namespace UnityEngine
             return found.Count > 0;
         }
 
-        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = ~0,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results,
+            int layerMask = ~0, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            Shape query = Shape.Core(start, end, radius);
+            Shape query = Shape.Core(point0, point1, radius);
+            int count = 0;
             foreach (Collider c in Candidates(layerMask, queryTriggerInteraction))
             {
+                if (count >= results.Length) break;
                 Shape shape = c.WorldShape();
-                if (shape.Touches(query.min, query.max, 0f) && shape.Distance(start, end, out _, false) - radius <= 0f) return true;
+                if (shape.Touches(query.min, query.max, 0f) && shape.Distance(point0, point1, out _, false) - radius <= 0f) results[count++] = c;
             }
-            return false;
+            return count;
         }
 
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = ~0,
