@@ -118,7 +118,7 @@ namespace BeltaLin.Tests
         public void ParrySwallowsTheGamesDamage()
         {
             ExampleScene scene = Start();
-            scene.Play("rmb:2");
+            scene.Play("rmb:4");
             scene.Play("rmb+hurt=30:5");
             Assert.Equal(100, scene.Player.Vitals.Health);
             Assert.True(Started("parry-success"));
