@@ -4,11 +4,10 @@ using BeltaLin;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
-/// <summary>The game's punch: the left mouse button winds it up on the press and throws it on the release.</summary>
+/// <summary>The game's punch, from the left mouse button: PunchInput on the press, PunchInputCanceled on the release.</summary>
 public class PlayerPunching : MonoBehaviour
 {
     private int _damage = 10;
-    private bool _windingUp;
 
     private void Update()
     {
@@ -23,13 +22,11 @@ public class PlayerPunching : MonoBehaviour
     public void PunchInput()
     {
         GameInputTrace.Count("PlayerPunching.PunchInput");
-        _windingUp = true;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void PunchInputCanceled()
     {
         GameInputTrace.Count("PlayerPunching.PunchInputCanceled");
-        _windingUp = false;
     }
 }
