@@ -102,7 +102,6 @@ namespace UnityEngine
 
         public Transform transform { get; }
         public string tag { get; set; } = "Untagged";
-        public bool activeSelf => _activeSelf;
 
         public bool activeInHierarchy
         {

@@ -295,8 +295,6 @@ namespace UnityEngine
             if (Declares(name, Shader.Kind.Texture)) { _textures[name] = value; }
         }
 
-        public Texture GetTexture(string name) { return _textures.TryGetValue(name, out Texture t) ? t : null; }
-
         public void SetColor(string name, Color value)
         {
             if (Declares(name, Shader.Kind.Color)) { _colors[name] = value; }
@@ -309,11 +307,8 @@ namespace UnityEngine
             if (Declares(name, Shader.Kind.Float)) { _floats[name] = value; }
         }
 
-        public float GetFloat(string name) { return _floats.TryGetValue(name, out float f) ? f : 0f; }
-
         public void EnableKeyword(string keyword) { _keywords.Add(keyword); }
         public void DisableKeyword(string keyword) { _keywords.Remove(keyword); }
-        public bool IsKeywordEnabled(string keyword) { return _keywords.Contains(keyword); }
     }
 
     public class Texture : Object
