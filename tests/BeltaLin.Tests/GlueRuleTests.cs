@@ -4,6 +4,7 @@ using BeltaLin.Example;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;
+using static BeltaLin.Tests.PluginScene;
 
 namespace BeltaLin.Tests
 {
@@ -15,16 +16,6 @@ namespace BeltaLin.Tests
     {
         private const float Gravity = -9.82f;
         private const float StepHeight = 1.1f;
-
-        private static FisterController Controller => FisterPlugin.Instance.Controller;
-
-        private static ExampleScene Start()
-        {
-            ExampleScene scene = ExampleScene.Build();
-            scene.Play("idle:10");
-            AudioSource.Started.Clear();
-            return scene;
-        }
 
         private static GameObject Box(string name, Vector3 centre, Vector3 size, Quaternion rotation)
         {

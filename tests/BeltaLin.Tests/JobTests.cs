@@ -4,6 +4,7 @@ using BeltaLin.Example;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;
+using static BeltaLin.Tests.PluginScene;
 
 namespace BeltaLin.Tests
 {
@@ -13,17 +14,7 @@ namespace BeltaLin.Tests
     /// </summary>
     public class JobTests
     {
-        private static FisterController Controller => FisterPlugin.Instance.Controller;
-
         private static bool Started(string sound) => AudioSource.Started.Any(s => s.clip == "fister_" + sound);
-
-        private static ExampleScene Start()
-        {
-            ExampleScene scene = ExampleScene.Build();
-            scene.Play("idle:10");
-            AudioSource.Started.Clear();
-            return scene;
-        }
 
         [Fact]
         public void LoadPatchesAndUnloadUnpatches()
