@@ -17,7 +17,6 @@ namespace UnityEngine
 {
     public enum AudioType
     {
-        UNKNOWN,
         MPEG
     }
 
@@ -120,8 +119,6 @@ namespace UnityEngine
             _endTime = Math.Max(_endTime, Time.timeAsDouble + Duration(clip));
             Started.Add(new Record { clip = clip.name, volume = volume, pitch = pitch, loop = loop });
         }
-
-        public void PlayOneShot(AudioClip oneShot) { PlayOneShot(oneShot, 1f); }
 
         public void PlayOneShot(AudioClip oneShot, float volumeScale)
         {

@@ -15,8 +15,8 @@ namespace UnityEngine
             All.Add(this);
         }
 
-        public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
+        public bool enabled { get; } = true;
+        public bool isTrigger { get; }
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
 
         public Bounds bounds
@@ -65,7 +65,7 @@ namespace UnityEngine
 
     public class SphereCollider : Collider
     {
-        public Vector3 center { get; set; }
+        public Vector3 center { get; }
         public float radius { get; set; } = 0.5f;
 
         internal override Shape WorldShape()
@@ -79,7 +79,7 @@ namespace UnityEngine
 
     public class BoxCollider : Collider
     {
-        public Vector3 center { get; set; }
+        public Vector3 center { get; }
         public Vector3 size { get; set; } = new Vector3(1f, 1f, 1f);
 
         // Turned by the transform's rotation and sized by its lossy scale.

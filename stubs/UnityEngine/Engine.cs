@@ -11,7 +11,6 @@ namespace UnityEngine
         /// <summary>The frame's length; inside FixedUpdate and physics, the fixed step's.</summary>
         public static float deltaTime { get; internal set; }
         public static float fixedDeltaTime { get; internal set; } = 0.02f;
-        public static float time => (float)timeAsDouble;
         public static double timeAsDouble { get; internal set; }
         public static float unscaledTime => (float)timeAsDouble;
         internal static double fixedTimeAsDouble { get; set; }

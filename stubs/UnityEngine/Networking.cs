@@ -61,9 +61,7 @@ namespace UnityEngine.Networking
         {
             InProgress,
             Success,
-            ConnectionError,
-            ProtocolError,
-            DataProcessingError
+            ConnectionError
         }
 
         // Requests sent and not yet done; the engine completes them at the start of the next frame.

@@ -71,7 +71,6 @@ namespace UnityEngine
 
         public override bool Equals(object other) { return ReferenceEquals(this, other); }
         public override int GetHashCode() { return System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this); }
-        public override string ToString() { return name + " (" + GetType().FullName + ")"; }
 
         /// <summary>Every live object of the type, active or not.</summary>
         internal static T[] FindAll<T>() where T : Object
@@ -89,8 +88,6 @@ namespace UnityEngine
     {
         private readonly List<Component> _components = new List<Component>();
         private bool _activeSelf = true;
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name, params Type[] components)
         {
@@ -120,13 +117,6 @@ namespace UnityEngine
                 if (go.name == name && go.activeInHierarchy) { return go; }
             }
             return null;
-        }
-
-        /// <summary>Turns the object on or off; behaviours waking into an active hierarchy get their Awake.</summary>
-        public void SetActive(bool value)
-        {
-            _activeSelf = value;
-            if (activeInHierarchy) { AwakeTree(transform); }
         }
 
         internal static void AwakeTree(Transform t)
@@ -265,11 +255,10 @@ namespace UnityEngine
 
         public GameObject gameObject => owner;
         public Transform transform => owner?.transform;
-        public string tag { get { return owner.tag; } set { owner.tag = value; } }
+        public string tag { get { return owner.tag; } }
         public override string name { get { return owner != null ? owner.name : base.name; } set { if (owner != null) { owner.name = value; } else { base.name = value; } } }
 
         public T GetComponent<T>() { return owner.GetComponent<T>(); }
-        public Component GetComponent(Type type) { return owner.GetComponent(type); }
         public T GetComponentInChildren<T>(bool includeInactive = false) { return owner.GetComponentInChildren<T>(includeInactive); }
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) { return owner.GetComponentsInChildren<T>(includeInactive); }
         public T GetComponentInParent<T>(bool includeInactive = false) { return owner.GetComponentInParent<T>(includeInactive); }
@@ -285,7 +274,7 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        public bool enabled { get; set; } = true;
+        public bool enabled { get; } = true;
         public bool isActiveAndEnabled => !dying && enabled && owner != null && owner.activeInHierarchy;
     }
 
@@ -425,7 +414,7 @@ namespace UnityEngine
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
 
-        public Transform parent { get { return _parent; } set { SetParent(value, true); } }
+        public Transform parent { get { return _parent; } }
 
         public Vector3 position
         {
@@ -443,8 +432,6 @@ namespace UnityEngine
         public Vector3 lossyScale => _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);
 
         public Vector3 forward => rotation * Vector3.forward;
-
-        public void SetParent(Transform newParent) { SetParent(newParent, true); }
 
         /// <summary>Re-parents; with worldPositionStays the world position, rotation and (as far as it can) scale are kept.</summary>
         public void SetParent(Transform newParent, bool worldPositionStays)

@@ -21,8 +21,6 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider => hitCollider;
-        public Rigidbody rigidbody => hitCollider != null ? hitCollider.attachedRigidbody : null;
-        public Transform transform => hitCollider != null ? hitCollider.transform : null;
     }
 
     public struct ContactPoint
@@ -43,19 +41,14 @@ namespace UnityEngine
     {
         private readonly ContactPoint[] points;
 
-        internal Collision(Collider other, ContactPoint[] points, Vector3 relativeVelocity)
+        internal Collision(Collider other, ContactPoint[] points)
         {
             collider = other;
             this.points = points;
-            this.relativeVelocity = relativeVelocity;
         }
 
         public Collider collider { get; }
-        public Vector3 relativeVelocity { get; }
-        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
-        public GameObject gameObject => collider != null ? collider.gameObject : null;
         public int contactCount => points.Length;
-        public ContactPoint[] contacts => (ContactPoint[])points.Clone();
 
         public ContactPoint GetContact(int index)
         {

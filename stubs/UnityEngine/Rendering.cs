@@ -8,21 +8,17 @@ namespace UnityEngine
 {
     public enum TextureFormat
     {
-        RGB24,
         RGBA32
     }
 
     public enum TextureWrapMode
     {
-        Repeat,
         Clamp
     }
 
     public enum FilterMode
     {
-        Point,
-        Bilinear,
-        Trilinear
+        Bilinear
     }
 
     public sealed class Camera : Behaviour
@@ -49,46 +45,8 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        private Material _instance;
-
         public bool enabled { get; set; } = true;
         public Material sharedMaterial { get; set; }
-
-        /// <summary>This renderer's own material: the shared one is copied on first use.</summary>
-        public Material material
-        {
-            get
-            {
-                if (sharedMaterial == null) { return null; }
-                if (_instance == null || _instance != sharedMaterial)
-                {
-                    _instance = new Material(sharedMaterial) { name = sharedMaterial.name + " (Instance)" };
-                    sharedMaterial = _instance;
-                }
-                return _instance;
-            }
-            set { sharedMaterial = _instance = value; }
-        }
-
-        /// <summary>The world box around the mesh of the MeshFilter beside it.</summary>
-        public Bounds bounds
-        {
-            get
-            {
-                MeshFilter filter = GetComponent<MeshFilter>();
-                Mesh mesh = filter != null ? filter.sharedMesh : null;
-                if (mesh == null) { return new Bounds(transform.position, Vector3.zero); }
-                Bounds local = mesh.bounds;
-                Vector3 lo = local.min, hi = local.max;
-                var world = new Bounds(transform.TransformPoint(lo), Vector3.zero);
-                for (int i = 1; i < 8; i++)
-                {
-                    world.Encapsulate(transform.TransformPoint(new Vector3(
-                        (i & 1) != 0 ? hi.x : lo.x, (i & 2) != 0 ? hi.y : lo.y, (i & 4) != 0 ? hi.z : lo.z)));
-                }
-                return world;
-            }
-        }
     }
 
     public sealed class MeshRenderer : Renderer
@@ -97,27 +55,10 @@ namespace UnityEngine
 
     public sealed class MeshFilter : Component
     {
-        private Mesh _own;
-
         public Mesh sharedMesh { get; set; }
-
-        /// <summary>This filter's own mesh: a shared mesh is copied on first use, none gives a new empty one.</summary>
-        public Mesh mesh
-        {
-            get
-            {
-                if (_own == null || _own != sharedMesh)
-                {
-                    _own = sharedMesh != null ? sharedMesh.Copy() : new Mesh();
-                    sharedMesh = _own;
-                }
-                return _own;
-            }
-            set { sharedMesh = _own = value; }
-        }
     }
 
-    /// <summary>Triangles over vertices, with uv, normals and bounds. The getters return copies.</summary>
+    /// <summary>Triangles over vertices, with uv, normals and bounds.</summary>
     public sealed class Mesh : Object
     {
         private Vector3[] _vertices = new Vector3[0];
@@ -127,7 +68,6 @@ namespace UnityEngine
 
         public Vector3[] vertices
         {
-            get { return (Vector3[])_vertices.Clone(); }
             set
             {
                 _vertices = (Vector3[])value.Clone();
@@ -136,12 +76,8 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>The normals RecalculateNormals computed.</summary>
-        public Vector3[] normals => (Vector3[])_normals.Clone();
-
         public Vector2[] uv
         {
-            get { return (Vector2[])_uv.Clone(); }
             set
             {
                 if (value.Length != 0 && value.Length != _vertices.Length)
@@ -155,7 +91,6 @@ namespace UnityEngine
         /// <summary>Index triples; every index must name a vertex.</summary>
         public int[] triangles
         {
-            get { return (int[])_triangles.Clone(); }
             set
             {
                 if (value.Length % 3 != 0) { throw new ArgumentException("Mesh.triangles length must be a multiple of 3"); }
@@ -191,15 +126,6 @@ namespace UnityEngine
             }
             for (int i = 0; i < sums.Length; i++) { sums[i] = sums[i].normalized; }
             _normals = sums;
-        }
-
-        internal Mesh Copy()
-        {
-            return new Mesh
-            {
-                name = name + " Instance", _vertices = _vertices, _normals = _normals, _uv = _uv,
-                _triangles = _triangles, bounds = bounds
-            };
         }
     }
 
@@ -262,17 +188,6 @@ namespace UnityEngine
             }
         }
 
-        public Material(Material source)
-        {
-            shader = source.shader;
-            name = source.name;
-            renderQueue = source.renderQueue;
-            _textures = new Dictionary<string, Texture>(source._textures);
-            _colors = new Dictionary<string, Color>(source._colors);
-            _floats = new Dictionary<string, float>(source._floats);
-            _keywords = new HashSet<string>(source._keywords);
-        }
-
         public Shader shader { get; }
         public int renderQueue { get; set; } = 2000;
 
@@ -324,8 +239,6 @@ namespace UnityEngine
     {
         internal Color[] pixels;
         internal Color[] applied;
-
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {

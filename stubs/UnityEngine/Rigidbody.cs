@@ -30,20 +30,14 @@ namespace UnityEngine
             All.Add(this);
         }
 
-        public float mass { get; set; } = 1f;
+        public float mass { get; } = 1f;
         public bool useGravity { get; set; } = true;
-        public bool isKinematic { get; set; }
+        public bool isKinematic { get; }
 
         public Vector3 position
         {
             get => transform.position;
             set { transform.position = value; WakeUp(); }
-        }
-
-        public Quaternion rotation
-        {
-            get => transform.rotation;
-            set { transform.rotation = value; WakeUp(); }
         }
 
         public Vector3 linearVelocity
@@ -99,7 +93,6 @@ namespace UnityEngine
         {
             if (sleeping) return;
             if (useGravity) velocity += Physics.Gravity * dt;
-            Vector3 arrival = velocity;
 
             List<Collider> own = new List<Collider>();
             List<Collider> others = new List<Collider>();
@@ -129,9 +122,7 @@ namespace UnityEngine
             foreach (KeyValuePair<Collider, ContactPoint> pair in touched)
             {
                 if (this == null || !gameObject.activeInHierarchy) return;
-                Rigidbody other = pair.Key != null ? pair.Key.attachedRigidbody : null;
-                Collision collision = new Collision(pair.Key, new[] { pair.Value },
-                    arrival - (other != null ? other.linearVelocity : Vector3.zero));
+                Collision collision = new Collision(pair.Key, new[] { pair.Value });
                 gameObject.SendMessageToBehaviours(before.Contains(pair.Key) ? "OnCollisionStay" : "OnCollisionEnter", collision);
             }
 
