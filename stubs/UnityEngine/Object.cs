@@ -87,7 +87,6 @@ namespace UnityEngine
     public sealed class GameObject : Object
     {
         private readonly List<Component> _components = new List<Component>();
-        private bool _activeSelf = true;
 
         public GameObject(string name, params Type[] components)
         {
@@ -105,7 +104,7 @@ namespace UnityEngine
             get
             {
                 Transform parent = transform.parent;
-                return _activeSelf && !dying && (parent == null || parent.gameObject.activeInHierarchy);
+                return !dying && (parent == null || parent.gameObject.activeInHierarchy);
             }
         }
 
@@ -121,7 +120,6 @@ namespace UnityEngine
 
         internal static void AwakeTree(Transform t)
         {
-            if (!t.gameObject._activeSelf) { return; }
             foreach (Component c in t.gameObject._components.ToArray())
             {
                 if (c is MonoBehaviour b) { b.AwakeOnce(); }
