@@ -118,13 +118,14 @@ namespace BeltaLin
             {
                 Vector3 dir = FisterUnits.DirToUnity(owner.Sim.OverchargeDashDirection()).normalized;
                 // Same one-frame lookahead as the air kick but without a minimum; the affected and
-                // damagedCreatures sets stop a target from being hit twice in one dash.
+                // damagedCreatures sets, both filled by a hit (| does not short-circuit), stop a
+                // target from being hit twice in one dash.
                 float range = owner.Sim.OverchargeDashSpeed() * owner.Scale * 0.0166666675f + owner.Scale * 0.7f;
                 Rigidbody target;
                 Component creature;
                 Vector3 point;
                 if (TryFindDamageTarget(owner.BodyCentre, dir, range, owner.Scale * 0.65f, out target, out creature, out point) &&
-                    ((target != null && affected.Add(target)) || (creature != null && damagedCreatures.Add(creature))))
+                    ((target != null && affected.Add(target)) | (creature != null && damagedCreatures.Add(creature))))
                 {
                     DamageCreature(creature, point, dir, 2.5f);
                     Launch(target, dir * (owner.Sim.OverchargeDashSpeed() * owner.Scale) + Vector3.up * (4f * owner.Scale));
@@ -212,9 +213,10 @@ namespace BeltaLin
                     owner.Animator.TriggerImpactFrame(0.05f);
                     break;
                 case BeltaLin.Core.EventType.RailingStart:
-                    // Each railing phase starts with an empty hit set so overcharge dash targets
+                    // Each railing phase starts with empty hit sets so overcharge dash targets
                     // can be hit once per phase.
                     affected.Clear();
+                    damagedCreatures.Clear();
                     FisterAudio.Play("overcharge-dash-screech", owner.BodyCentre, 1.2f);
                     break;
                 case BeltaLin.Core.EventType.RailingBounce:

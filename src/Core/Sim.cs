@@ -1118,7 +1118,7 @@ namespace BeltaLin.Core
             const float lightKnockdownSeconds = 1.2f;
             const float heavyKnockdownSeconds = 2f;
             float dashTime = FMath.Smoothstep01(airKickDashTimer / dashRampSeconds);
-            float whiffRiskMultiplier = 0f;
+            float whiffRiskMultiplier = FMath.Lerp(lightWhiffRisk, heavyWhiffRisk, dashTime);
             // Speed into the surface is removed and the rest halved before the knockdown.
             StopAirKickDash(); vel = vel.Sub(normal.Mul(vel.Dot(normal))); vel = vel.Mul(0.5f);
             var e = EmitEvent(EventType.AirKickWhiff);
@@ -1126,7 +1126,7 @@ namespace BeltaLin.Core
             if (!whiffKnockdowns) return;
             // Knockdown time and hard-knockdown length scale with how far the kick had ramped:
             // 0.85 to 1.4 s, and 1.2 to 2 s.
-            EnterRagdoll(FMath.Lerp(lightWhiffRisk, heavyWhiffRisk, dashTime), true, FMath.Lerp(lightKnockdownSeconds, heavyKnockdownSeconds, dashTime)); ragdollDamageSuppressed = true;
+            EnterRagdoll(whiffRiskMultiplier, true, FMath.Lerp(lightKnockdownSeconds, heavyKnockdownSeconds, dashTime)); ragdollDamageSuppressed = true;
         }
 
         public void OnAirKickHit()
