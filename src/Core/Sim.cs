@@ -5,8 +5,8 @@ namespace BeltaLin.Core
 {
     public sealed class Sim : SimView
     {
-        public float walkSpeed = 10f;
-        public float maxHealth = 200f;
+        public float walkSpeed = K.BASE_WALK_SPEED;
+        public float maxHealth = K.BASE_HEALTH;
 
         Input input = new Input();
         Input prevInput = new Input();
@@ -145,9 +145,9 @@ namespace BeltaLin.Core
         bool airTechFromHardKnockdown;
 
         public bool whiffKnockdowns = true;
-        public float surfaceParryWindow = 0.16f;
+        public float surfaceParryWindow = K.SURFACE_PARRY_WINDOW;
         public float parryLateWindow;
-        public float midairParryWindow = 0.25f;
+        public float midairParryWindow = K.MIDAIR_PARRY_WINDOW;
         float lateWallTimer;
         Vec3 lateWallVel = new Vec3();
         Vec3 lateWallNormal = new Vec3();
@@ -177,10 +177,8 @@ namespace BeltaLin.Core
 
         static float OverchargeDashChargeProgress(float chargeTime)
         {
-            const float minimumSeconds = 1f;
-            const float maximumSeconds = 10f;
-            float range = Math.Max(0.001f, maximumSeconds - minimumSeconds);
-            return FMath.Clamp01((Math.Max(0f, chargeTime) - minimumSeconds) / range);
+            float range = Math.Max(0.001f, K.OVERCHARGE_DASH_MAX_CHARGE_TIME - K.OVERCHARGE_DASH_RELEASE_MIN_CHARGE_TIME);
+            return FMath.Clamp01((Math.Max(0f, chargeTime) - K.OVERCHARGE_DASH_RELEASE_MIN_CHARGE_TIME) / range);
         }
 
         public static float RailingTuningProgress(float chargeTime)
@@ -190,9 +188,7 @@ namespace BeltaLin.Core
 
         public static float RailingTravelSpeed(float chargeTime)
         {
-            const float minSpeed = 68f;
-            const float maxSpeed = 240f;
-            return FMath.Lerp(minSpeed, maxSpeed, RailingTuningProgress(chargeTime));
+            return FMath.Lerp(K.RAILING_MIN_TRAVEL_SPEED, K.RAILING_MAX_TRAVEL_SPEED, RailingTuningProgress(chargeTime));
         }
 
         public void Reset()
@@ -230,10 +226,10 @@ namespace BeltaLin.Core
         /// <summary>
         /// This goes from 0 to 1 over the 0.5 s lunge.
         /// </summary>
-        public float GrabProgress() { return 1f - FMath.Clamp01(grabTimer / 0.5f); }
+        public float GrabProgress() { return 1f - FMath.Clamp01(grabTimer / K.PLAYER_GRAB_SWIPE_DURATION); }
         public bool GrabStartedAirborne() { return grabStartedAirborne; }
         public bool IsHoldingGrabbed() { return isHoldingGrabbed; }
-        public float ThrowProgress() { return throwTimer > 0f ? 1f - FMath.Clamp01(throwTimer / 0.2f) : 0f; }
+        public float ThrowProgress() { return throwTimer > 0f ? 1f - FMath.Clamp01(throwTimer / K.PLAYER_GRAB_THROW_DURATION) : 0f; }
         public bool IsThrowing() { return throwTimer > 0f; }
         public bool IsPiledriving() { return isPiledriving; }
         public bool IsRocketPunchAscending() { return isRocketPunchAscending; }
@@ -249,7 +245,7 @@ namespace BeltaLin.Core
         /// <summary>
         /// The lock fills over 3 s of full charge held on a target while airborne.
         /// </summary>
-        public float AirKickLockProgress() { return FMath.Clamp01(airKickLockTimer / 3f); }
+        public float AirKickLockProgress() { return FMath.Clamp01(airKickLockTimer / K.AIR_KICK_TARGET_LOCK_SECONDS); }
         public bool IsOverchargeDashing() { return isOverchargeDashing; }
         public bool IsOverchargeDashMegaBoosted() { return overchargeDashMegaBoostActive; }
         public float OverchargeDashSpeed() { return overchargeDashSpeed; }
@@ -292,13 +288,13 @@ namespace BeltaLin.Core
             if (vel.z > 1f) return false;
             // Rising faster than 1 never counts as grounded. Otherwise a recent support or
             // clearance within 0.25 does.
-            return timeSinceGroundSupport <= windowSeconds || env.groundClearance <= 0.25f;
+            return timeSinceGroundSupport <= windowSeconds || env.groundClearance <= K.GROUND_SUPPORT_CLEARANCE_EPSILON;
         }
 
         public bool IsAirborneForFullChargePunch()
         {
             // This requires a clearance of at least 0.7 and more than 0.09 s since ground support.
-            return !grounded && env.groundClearance >= 0.7f && timeSinceGroundSupport > 0.09f;
+            return !grounded && env.groundClearance >= K.AIR_KICK_MIN_GROUND_CLEARANCE && timeSinceGroundSupport > 0.09f;
         }
 
         public bool IsHoldingFullChargePunch()
@@ -310,7 +306,7 @@ namespace BeltaLin.Core
         {
             // The step is a fixed 1/60 s whatever the caller's frame rate, so every duration below
             // assumes one Tick per 60th of a second.
-            const float dt = 1f / 60f;
+            const float dt = K.SIMULATION_DT;
             prevInput = input;
             input = aInput.Copy();
             env = aEnv.Copy();
@@ -322,7 +318,7 @@ namespace BeltaLin.Core
             if (unchecked((uint)aInput.tapPunchSeq) > unchecked((uint)lastTapPunchSeq))
             {
                 int delta = aInput.tapPunchSeq - lastTapPunchSeq;
-                pendingTapPunchCount = Math.Min(12, pendingTapPunchCount + delta);
+                pendingTapPunchCount = Math.Min(K.MAX_BUFFERED_TAP_PUNCHES, pendingTapPunchCount + delta);
             }
             else if (unchecked((uint)aInput.tapPunchSeq) < unchecked((uint)lastTapPunchSeq)) { pendingTapPunchCount = 0; }
             lastTapPunchSeq = aInput.tapPunchSeq;
@@ -442,7 +438,7 @@ namespace BeltaLin.Core
                 {
                     // A slide candidate is only queued after at least 0.08 s in the air, about 5
                     // ticks, or when landing from a dash cancel.
-                    if (airborneDuration >= 0.08f || dashCancelMomentumActive) QueueLandingSlideCandidate(supportVel, dashCancelMomentumActive);
+                    if (airborneDuration >= K.LANDING_SLIDE_MIN_AIR_TIME || dashCancelMomentumActive) QueueLandingSlideCandidate(supportVel, dashCancelMomentumActive);
                     hasUsedRocketPunchInAir = false; isRocketPunchAscending = false; rocketPunchAscentTimer = 0f; inRocketPunchFlight = false; momentumOnlyFlight = false; dashCancelMomentumActive = false; airTechFromHardKnockdown = false;
                 }
                 airborneDuration = 0f; timeSinceGroundSupport = 0f;
@@ -469,7 +465,7 @@ namespace BeltaLin.Core
             // A contact with normal.z above 0.7 counts as floor and is left alone. Only wall-like
             // contacts have the velocity component going into them removed.
             if (normal.z > 0.7f) return;
-            recentWallContactTimer = 0.1f;
+            recentWallContactTimer = K.WALL_CONTACT_TIMER;
             vel = vel.Sub(normal.Mul(into));
         }
 
@@ -492,17 +488,17 @@ namespace BeltaLin.Core
             // Holding a full charge at least doubles walking speed. On the ground, or for a charge
             // begun airborne, it also adds a third of the sprint time. For example, walkSpeed 10
             // with 1.5 s of sprint gives a target of 10 × 2.5 = 25.
-            if (IsHoldingFullChargePunch()) { walkMultiplier = Math.Max(walkMultiplier, 2f); if (grounded || chargeStartedAirborne) walkMultiplier += sprintChargeTimer / 3f; }
+            if (IsHoldingFullChargePunch()) { walkMultiplier = Math.Max(walkMultiplier, K.CHARGE_SPRINT_MULTIPLIER); if (grounded || chargeStartedAirborne) walkMultiplier += sprintChargeTimer / K.SPRINT_RAMP_TIME; }
             float targetSpeed = walkSpeed * walkMultiplier;
             float inputLen = FMath.Sqrt(mx * mx + my * my);
             float desiredX = inputLen > 0.01f ? mx / inputLen * targetSpeed : 0f;
             float desiredY = inputLen > 0.01f ? my / inputLen * targetSpeed : 0f;
-            bool airCharge = input.charging && !input.grabbing && !suppressChargeUntilRelease && !isParrying && parryEndlag <= 0f && charge >= 0.05f;
+            bool airCharge = input.charging && !input.grabbing && !suppressChargeUntilRelease && !isParrying && parryEndlag <= 0f && charge >= K.MIN_RELEASE_CHARGE;
             // While charging in the air, horizontal speed above the commanded speed is kept if the
             // stick is idle or points the same way. This stops air charging from braking the body.
             bool preserveCurrent = !grounded && airCharge;
-            float response = 0.7f;
-            if (recentWallContactTimer > 0f) response = Math.Min(response, 0.25f);
+            float response = K.NORMAL_BLEND_FACTOR;
+            if (recentWallContactTimer > 0f) response = Math.Min(response, K.WALL_CONTACT_BLEND);
             float preservedMinimum = 0f;
             if (preserveCurrent)
             {
@@ -557,7 +553,7 @@ namespace BeltaLin.Core
                 float currentNormalizedY = currentHorizontal > 0.1f ? vel.y / currentHorizontal : normalizedY;
                 // Momentum-only flight steers at 18% per tick toward the stick direction, normal
                 // flight at 35%. Speed is set separately from direction.
-                float steeringFactor = momentumOnlyFlight ? 0.18f : 0.35f;
+                float steeringFactor = momentumOnlyFlight ? K.MOMENTUM_FLIGHT_STEER_BLEND : K.ROCKET_FLIGHT_STEER_BLEND;
                 float blendedX = currentNormalizedX * (1f - steeringFactor) + normalizedX * steeringFactor;
                 float blendedY = currentNormalizedY * (1f - steeringFactor) + normalizedY * steeringFactor;
                 float blendedLength = FMath.Hypot(blendedX, blendedY);
@@ -581,7 +577,7 @@ namespace BeltaLin.Core
             landingSlideCandidateVel = velocity.Copy();
             // The candidate stays open for 0.2 s so the slide can start once the other conditions
             // allow it.
-            landingSlideCandidateTimer = 0.2f;
+            landingSlideCandidateTimer = K.LANDING_SLIDE_CANDIDATE_BUFFER_SECONDS;
             landingSlideCandidateFromDashCancel = fromDashCancel;
         }
 
@@ -596,7 +592,7 @@ namespace BeltaLin.Core
             float minimumSpeed = Math.Max(0.1f, walkSpeed);
             // A slide needs at least 1.4 × walkSpeed. With walkSpeed 10 that means 14 or faster;
             // otherwise no slide starts and the candidate stays queued.
-            if (speed < minimumSpeed * 1.4f) return false;
+            if (speed < minimumSpeed * K.LANDING_SLIDE_START_SPEED_MULTIPLIER) return false;
             landingSlideDirX = vx / speed; landingSlideDirY = vy / speed;
             landingSlideSpeed = speed; landingSlideCoastStartSpeed = speed; landingSlideElapsed = 0f;
             landingSlideChargedPunchActive = false; landingSlideCandidate = false; isSliding = true;
@@ -620,12 +616,12 @@ namespace BeltaLin.Core
                     bool fallingImpact = landingSlideCandidateVel.z <= -0.5f;
                     // Slopes with normal.z below 0.45 never start a slide. Landings that are not
                     // from a dash cancel need a candidate that was falling at 0.5 or faster.
-                    if (env.groundNormal.z < 0.45f || (!landingSlideCandidateFromDashCancel && !fallingImpact) || !StartLandingSlideFromHorizontalVelocity(landingSlideCandidateVel.x, landingSlideCandidateVel.y)) landingSlideCandidate = false;
+                    if (env.groundNormal.z < K.LANDING_SLIDE_MIN_GROUND_NORMAL_UP || (!landingSlideCandidateFromDashCancel && !fallingImpact) || !StartLandingSlideFromHorizontalVelocity(landingSlideCandidateVel.x, landingSlideCandidateVel.y)) landingSlideCandidate = false;
                 }
                 if (landingSlideCandidate && landingSlideCandidateTimer <= 0f) landingSlideCandidate = false;
             }
             if (!isSliding) return;
-            bool supported = grounded || airborneDuration <= 0.05f;
+            bool supported = grounded || airborneDuration <= K.LANDING_SLIDE_SUPPORT_GRACE;
             // Losing support for more than 0.05 s, touching a wall, or any state that blocks
             // slides ends the slide at once.
             if (!CanUseLandingSlide() || !supported || recentWallContactTimer > 0f) { StopLandingSlide(); return; }
@@ -635,14 +631,13 @@ namespace BeltaLin.Core
                 // Holding a full charge during a slide adds walkSpeed/3 per second of speed,
                 // starting on the second such tick. Letting go restarts the coast from the raised
                 // speed.
-                if (landingSlideChargedPunchActive) landingSlideSpeed += walkSpeed * Math.Max(0f, 1f) * dt / 3f;
+                if (landingSlideChargedPunchActive) landingSlideSpeed += walkSpeed * dt / K.SPRINT_RAMP_TIME;
                 landingSlideChargedPunchActive = true;
             }
             else if (landingSlideChargedPunchActive) { landingSlideChargedPunchActive = false; landingSlideCoastStartSpeed = landingSlideSpeed; landingSlideElapsed = 0f; }
             // The coast clock only runs while no punch is being built, so holding charge delays
             // the slowdown.
             if (!canBuildPunch) landingSlideElapsed += dt;
-            const float duration = 0.75f;
             var forward = FMath.YawForward(input.yaw); var right = FMath.YawRight(input.yaw);
             float mx = input.moveX * right.x + input.moveY * forward.x;
             float my = input.moveX * right.y + input.moveY * forward.y;
@@ -652,10 +647,10 @@ namespace BeltaLin.Core
             bool stopSlide = false;
             // The slide holds its speed for the first 0.75 s, then eases to zero over the next
             // 0.75 s. For example, a coast start of 20 gives 10 halfway through the slowdown.
-            float timeAfterPeakStart = landingSlideElapsed - duration;
+            float timeAfterPeakStart = landingSlideElapsed - K.LANDING_SLIDE_MAX_DURATION;
             if (timeAfterPeakStart > 0f)
             {
-                float t = Math.Min(1f, timeAfterPeakStart / duration);
+                float t = Math.Min(1f, timeAfterPeakStart / K.LANDING_SLIDE_COAST_DURATION);
                 landingSlideSpeed = landingSlideCoastStartSpeed * (1f - FMath.Smoothstep01(t));
                 float minimumSpeed = Math.Max(0.1f, walkSpeed);
                 // When steering, the slide ends once speed falls to walking speed, handing control
@@ -672,7 +667,7 @@ namespace BeltaLin.Core
         /// <summary>
         /// The instant charge lasts 5 s unless a punch or hit clears it first.
         /// </summary>
-        public void GrantInstantPunchCharge() { selfParryInstantChargeReady = true; selfParryInstantChargeTimer = 5f; }
+        public void GrantInstantPunchCharge() { selfParryInstantChargeReady = true; selfParryInstantChargeTimer = K.SELF_PARRY_INSTANT_CHARGE_DURATION; }
         void ClearSelfParryInstantCharge() { selfParryInstantChargeReady = false; selfParryInstantChargeTimer = 0f; }
         void ClearNormalPunchCharge()
         {
@@ -688,16 +683,14 @@ namespace BeltaLin.Core
 
         bool HasOverchargeDashMoveIntent()
         {
-            const float threshold = 0.3f;
             // This compares squared lengths, so the rule is a stick length above 0.3.
-            return input.moveX * input.moveX + input.moveY * input.moveY > threshold * threshold;
+            return input.moveX * input.moveX + input.moveY * input.moveY > K.OVERCHARGE_DASH_STATIONARY_MOVE_EPSILON * K.OVERCHARGE_DASH_STATIONARY_MOVE_EPSILON;
         }
 
         bool IsStandingStillForOverchargeDash()
         {
             if (HasOverchargeDashMoveIntent() || !IsGroundedForAction(0.22f)) return false;
-            const float standstillVelocity = 3.5f;
-            return vel.x * vel.x + vel.y * vel.y <= standstillVelocity * standstillVelocity;
+            return vel.x * vel.x + vel.y * vel.y <= K.OVERCHARGE_DASH_STATIONARY_SPEED * K.OVERCHARGE_DASH_STATIONARY_SPEED;
         }
 
         /// <summary>
@@ -707,8 +700,6 @@ namespace BeltaLin.Core
         /// </summary>
         void UpdateOverchargeDashChargeEligibility(float dt)
         {
-            const float intentAbortSeconds = 0.18f;
-            const float adjustmentGraceSeconds = 0.3f;
             if (!input.railingChargeIntent) { ResetOverchargeDashChargeTracking(); return; }
             if (!overchargeDashIntentLatched)
             {
@@ -730,34 +721,34 @@ namespace BeltaLin.Core
                 if (HasOverchargeDashMoveIntent())
                 {
                     overchargeDashMoveIntentTimer += dt;
-                    if (overchargeDashMoveIntentTimer >= intentAbortSeconds) overchargeDashMoveIntentDisqualified = true;
+                    if (overchargeDashMoveIntentTimer >= K.OVERCHARGE_DASH_MOVE_INTENT_DISQUALIFY_TIME) overchargeDashMoveIntentDisqualified = true;
                     return;
                 }
                 overchargeDashMoveIntentTimer = 0f;
                 // Coming to a stop within the grace period turns a moving start into an eligible
                 // one.
                 if (IsStandingStillForOverchargeDash()) { overchargeDashStationaryEligible = true; overchargeDashActivationTimer = 0f; vel.x = vel.y = 0f; return; }
-                if (overchargeDashActivationTimer >= adjustmentGraceSeconds) overchargeDashMoveIntentDisqualified = true;
+                if (overchargeDashActivationTimer >= K.OVERCHARGE_DASH_SUPPORT_GRACE_TIME) overchargeDashMoveIntentDisqualified = true;
                 return;
             }
             if (HasOverchargeDashMoveIntent())
             {
                 overchargeDashMoveIntentTimer += dt;
-                if (overchargeDashMoveIntentTimer >= intentAbortSeconds) { overchargeDashMoveIntentDisqualified = true; overchargeDashStationaryEligible = false; }
+                if (overchargeDashMoveIntentTimer >= K.OVERCHARGE_DASH_MOVE_INTENT_DISQUALIFY_TIME) { overchargeDashMoveIntentDisqualified = true; overchargeDashStationaryEligible = false; }
                 return;
             }
             overchargeDashMoveIntentTimer = 0f;
             // An eligible charge survives being off the ground for up to 0.3 s.
             if (IsGroundedForAction(0.22f)) { overchargeDashSupportGapTimer = 0f; return; }
             overchargeDashSupportGapTimer += dt;
-            if (overchargeDashSupportGapTimer >= adjustmentGraceSeconds) { overchargeDashStationaryEligible = false; overchargeDashMoveIntentDisqualified = true; }
+            if (overchargeDashSupportGapTimer >= K.OVERCHARGE_DASH_SUPPORT_GRACE_TIME) { overchargeDashStationaryEligible = false; overchargeDashMoveIntentDisqualified = true; }
         }
 
         public bool IsOverchargeDashCharging() { return overchargeDashStationaryEligible && overchargeDashIntentLatched && !isLimp && !isOverchargeDashing; }
         /// <summary>
         /// Releasing the railing needs at least 1 s of charge as well as eligibility.
         /// </summary>
-        bool CanReleaseOverchargeDash() { return IsOverchargeDashCharging() && chargeTime >= 1f; }
+        bool CanReleaseOverchargeDash() { return IsOverchargeDashCharging() && chargeTime >= K.OVERCHARGE_DASH_RELEASE_MIN_CHARGE_TIME; }
 
         bool CanFireQueuedTapPunch()
         {
@@ -771,15 +762,13 @@ namespace BeltaLin.Core
             pendingTapPunchCount = Math.Max(0, pendingTapPunchCount - 1);
             // A tap punch fires with charge 0.18 and chargeTime 0. This is below the 0.181
             // threshold in Punch, so it is reported as kind 1.
-            charge = 0.18f; chargeTime = 0f; sprintChargeTimer = 0f; chargeStartedAirborne = false; wasFullyChargedLastTick = false;
-            Punch(); punchCooldown = 0.12f; charge = 0f; chargeTime = 0f; ResetOverchargeDashChargeTracking();
+            charge = K.TAP_PUNCH_STRENGTH; chargeTime = 0f; sprintChargeTimer = 0f; chargeStartedAirborne = false; wasFullyChargedLastTick = false;
+            Punch(); punchCooldown = K.TAP_PUNCH_COOLDOWN_DURATION; charge = 0f; chargeTime = 0f; ResetOverchargeDashChargeTracking();
         }
 
         void UpdateChargeAndPunch(float dt)
         {
             const float maxCharge = 1f;
-            const float overchargeWarnSeconds = 9f;
-            const float overchargeSeconds = 10f;
             if (isHoldingGrabbed || isPiledriving) { ClearNormalPunchCharge(); return; }
             // A queued tap takes the whole tick, so charging resumes on the next one.
             if (CanFireQueuedTapPunch()) { ConsumeQueuedTapPunch(); return; }
@@ -794,15 +783,15 @@ namespace BeltaLin.Core
                 // chargeTime 0 marks the first charging tick, which is where an airborne start is
                 // recorded.
                 if (chargeTime == 0f && !IsGroundedForAction(0.3f)) chargeStartedAirborne = true;
-                if (selfParryInstantChargeReady) { charge = 1f; chargeTime = Math.Max(chargeTime, 1f); }
-                else charge = Math.Min(charge + dt / 1f, maxCharge);
+                if (selfParryInstantChargeReady) { charge = 1f; chargeTime = Math.Max(chargeTime, K.MAX_CHARGE_TIME); }
+                else charge = Math.Min(charge + dt / K.MAX_CHARGE_TIME, maxCharge);
                 bool fullyCharged = charge >= 1f;
                 bool fullChargeDashStart = false;
                 if (fullyCharged && !wasFullyChargedLastTick)
                 {
                     // Reaching full charge during an air kick cancels the kick, keeping its
                     // momentum, and stays fully charged.
-                    if (isAirKickDashing) { CancelAirKickDashPreservingMomentum(); charge = 1f; chargeTime = Math.Max(chargeTime, 1f); sprintChargeTimer = 0f; chargeStartedAirborne = false; ResetOverchargeDashChargeTracking(); }
+                    if (isAirKickDashing) { CancelAirKickDashPreservingMomentum(); charge = 1f; chargeTime = Math.Max(chargeTime, K.MAX_CHARGE_TIME); sprintChargeTimer = 0f; chargeStartedAirborne = false; ResetOverchargeDashChargeTracking(); }
                     if (isOverchargeDashing)
                     {
                         StopOverchargeDash(true);
@@ -823,13 +812,13 @@ namespace BeltaLin.Core
                     chargeTime += dt;
                     UpdateOverchargeDashChargeEligibility(dt);
                     if (charge >= 1f) sprintChargeTimer += dt; else { sprintChargeTimer = 0f; chargeStartedAirborne = false; }
-                    if (charge >= 1f && IsAirborneForFullChargePunch() && airKickLockOnTarget) { airKickLockTimer += dt; airKickLocked = airKickLockTimer >= 3f; }
+                    if (charge >= 1f && IsAirborneForFullChargePunch() && airKickLockOnTarget) { airKickLockTimer += dt; airKickLocked = airKickLockTimer >= K.AIR_KICK_TARGET_LOCK_SECONDS; }
                     else { airKickLockTimer = 0f; airKickLocked = false; }
                     bool overchargeDashCharging = IsOverchargeDashCharging();
                     // At 9 s a warning is sent once, and at 10 s the charge explodes. A
                     // railing-eligible charge is exempt from both.
-                    if (chargeTime >= overchargeWarnSeconds && !overchargeDashCharging && !overchargeWarningSent) { overchargeWarningSent = true; Emit(EventType.OverchargeWarning); }
-                    if (chargeTime >= overchargeSeconds && !overchargeDashCharging)
+                    if (chargeTime >= K.OVERCHARGE_WARNING_TIME && !overchargeDashCharging && !overchargeWarningSent) { overchargeWarningSent = true; Emit(EventType.OverchargeWarning); }
+                    if (chargeTime >= K.OVERCHARGE_TIME && !overchargeDashCharging)
                     {
                         ClearNormalPunchCharge(); lastPunchStrength = 0f; ClearSelfParryInstantCharge(); suppressChargeUntilRelease = true; Emit(EventType.OverchargeExplode);
                     }
@@ -838,19 +827,19 @@ namespace BeltaLin.Core
             }
             if (!input.grabbing && !isGrabbing)
             {
-                if (charge > 0.05f && punchCooldown <= 0f)
+                if (charge > K.MIN_RELEASE_CHARGE && punchCooldown <= 0f)
                 {
                     // Pitch of -1.45 rad or lower counts as aiming straight down.
-                    bool rocket = IsAirborneForFullChargePunch() && input.pitch <= -1.45f && charge >= 1f && !isLimp;
+                    bool rocket = IsAirborneForFullChargePunch() && input.pitch <= K.DIVE_STRAIGHT_DOWN_PITCH && charge >= 1f && !isLimp;
                     // A full charge aimed above 30° (0.5236 rad) goes to the upward punch rather
                     // than the railing.
-                    bool overchargeDash = !(charge >= 1f && input.pitch > 0.5235988f) && CanReleaseOverchargeDash();
+                    bool overchargeDash = !(charge >= 1f && input.pitch > K.ROCKET_PUNCH_LOOK_UP_PITCH) && CanReleaseOverchargeDash();
                     bool usedSpecial = false;
                     if (rocket)
                     {
                         // The dive starts from at least 40 speed or the current speed, whichever
                         // is greater.
-                        rocketPunchInitialSpeed = Math.Max(40f, vel.Length());
+                        rocketPunchInitialSpeed = Math.Max(K.DIVE_MIN_INITIAL_SPEED, vel.Length());
                         isRocketPunchAscending = false; rocketPunchAscentCharge = 0f; rocketPunchAscentTimer = 0f;
                         isRocketPunchDiving = true; inRocketPunchFlight = false; rocketPunchCharge = charge;
                         rocketPunchDiveTimer = 0f; rocketPunchStartZ = env.position.z; rocketPunchDiveSpeed = DiveSpeedAtTime(0f); rocketPunchHorizontalBoostActive = false;
@@ -879,7 +868,7 @@ namespace BeltaLin.Core
                     }
                     if (usedSpecial || isRocketPunchDiving) ClearSelfParryInstantCharge();
                     // Every release, special or not, sets a 0.4 s punch cooldown.
-                    punchCooldown = 0.4f;
+                    punchCooldown = K.PUNCH_COOLDOWN_DURATION;
                 }
                 ClearNormalPunchCharge();
             }
@@ -887,36 +876,35 @@ namespace BeltaLin.Core
 
         void Punch()
         {
-            const float criticalDashSpeed = 46f;
             const float boundedGroundPunchHorizontalBoost = 1.06f;
             // These values are saved before any state changes so the event and hop below use the
             // values at release.
             lastPunchStrength = charge; lastChargeTime = chargeTime; lastPunchSprintTimer = sprintChargeTimer;
             float strength = lastPunchStrength; float pitch = input.pitch;
             bool fullCharge = strength >= 1f;
-            bool upward = pitch > 0.5235988f;
-            bool downward = pitch <= -1.45f;
+            bool upward = pitch > K.ROCKET_PUNCH_LOOK_UP_PITCH;
+            bool downward = pitch <= K.DIVE_STRAIGHT_DOWN_PITCH;
             bool rocketAvailable = !hasUsedRocketPunchInAir;
             bool airborne = IsAirborneForFullChargePunch();
             bool launchRocket = fullCharge && upward;
             bool launchAirKick = fullCharge && airborne && !upward && !downward && !isAirKickDashing;
             // A critical needs at least 7 s of charge time and strength 0.6. It becomes a dash
             // only when neither the upward rocket nor the air kick takes the release.
-            bool launchedSpecial = lastChargeTime >= 7f && strength >= 0.6f;
+            bool launchedSpecial = lastChargeTime >= K.CRITICAL_FIST_CHARGE_TIME && strength >= 0.6f;
             bool launchedCriticalDash = launchedSpecial && !launchRocket && !launchAirKick;
             var direction = FMath.YawForward(input.yaw);
             if (launchedCriticalDash)
-                StartCriticalDash(direction, criticalDashSpeed, 0.28f);
+                StartCriticalDash(direction, K.CRITICAL_DASH_SPEED, K.CRITICAL_DASH_DURATION);
             bool launchedRocket = false;
             // Only one upward rocket is allowed per airborne stretch; landing clears the flag.
             if (launchRocket && rocketAvailable)
             {
-                float launchHorizontalSpeed = 15f + strength * 20f;
+                float launchSpeed = K.ROCKET_PUNCH_BASE_LAUNCH + strength * K.ROCKET_PUNCH_CHARGE_LAUNCH;
                 StopLandingSlide();
                 rocketPunchLaunchSpeed = FMath.Hypot(vel.x, vel.y);
                 // Vertical launch speed is (15 + 20 × strength) × sin(pitch). At full strength and
                 // pitch π/2 that is 35.
-                vel.z = launchHorizontalSpeed * FMath.Sin(input.pitch);
+                vel.z = launchSpeed * FMath.Sin(input.pitch);
                 isRocketPunchAscending = true; rocketPunchAscentCharge = strength; rocketPunchAscentTimer = 0f;
                 hasUsedRocketPunchInAir = true; inRocketPunchFlight = true; momentumOnlyFlight = false;
                 // Takeoff grace stops the ground from cancelling the launch on the next ticks.
@@ -931,11 +919,11 @@ namespace BeltaLin.Core
             {
                 var e = EmitEvent(EventType.PunchThrown);
                 e.strength = strength; e.value = lastChargeTime; e.critical = launchedSpecial;
-                e.flag = pitch > 0.42f && strength >= 0.6f;
+                e.flag = pitch > K.PLAYER_UPPERCUT_MIN_PITCH && strength >= K.PLAYER_UPPERCUT_MIN_CHARGE;
                 e.direction = FMath.AimDirection(input.yaw, input.pitch);
                 // Kind 3 is the rocket, 2 the critical dash, 1 a minimal tap and 0 any other
                 // punch.
-                e.kind = launchedRocket ? 3 : (launchedCriticalDash ? 2 : ((strength > 0.18100001f || lastChargeTime != 0f) ? 0 : 1));
+                e.kind = launchedRocket ? Event.PUNCH_ROCKET : (launchedCriticalDash ? Event.PUNCH_CRITICAL_DASH : ((strength > 0.18100001f || lastChargeTime != 0f) ? Event.PUNCH_NORMAL : Event.PUNCH_TAP));
             }
             // A full charge aimed down on the ground becomes a hop. Speed is current × 1.06 + 1,
             // or at least walkSpeed × (2 + sprint/3) when the stick is held. Standing still with
@@ -950,14 +938,14 @@ namespace BeltaLin.Core
                 {
                     Vec3 rightDirection = FMath.YawRight(input.yaw);
                     directionForVelocity = new Vec3(input.moveX * rightDirection.x + input.moveY * direction.x, input.moveX * rightDirection.y + input.moveY * direction.y, 0f).Normalized();
-                    launchSpeed = Math.Max(launchSpeed, walkSpeed * (2f + lastPunchSprintTimer / 3f));
+                    launchSpeed = Math.Max(launchSpeed, walkSpeed * (K.CHARGE_SPRINT_MULTIPLIER + lastPunchSprintTimer / K.SPRINT_RAMP_TIME));
                 }
                 else if (currentHorizontal <= 0.1f) launchSpeed = 0f;
                 vel.x = directionForVelocity.x * launchSpeed;
                 vel.y = directionForVelocity.y * launchSpeed;
-                vel.z = Math.Max(vel.z, 12f);
+                vel.z = Math.Max(vel.z, K.GROUND_PUNCH_HOP_PUNCH_LAUNCH);
                 StopLandingSlide();
-                knockbackTimer = Math.Max(knockbackTimer, 0.22f);
+                knockbackTimer = Math.Max(knockbackTimer, K.GROUND_PUNCH_HOP_KNOCKBACK);
                 BeginGroundPunchHop(launchSpeed);
                 // The hop grants an instant charge, so the next punch can be full strength
                 // straight away.
@@ -968,23 +956,21 @@ namespace BeltaLin.Core
 
         public void ApplyWallPunchRecoil(float strength)
         {
-            const float fullTypingRecoilSpeed = 72f;
             var forward = FMath.YawForward(input.yaw);
             // At strength 1 the recoil is 400/72, about 5.6 units, pushed opposite to facing.
-            float resistedRecoilSpeed = strength * 400f / fullTypingRecoilSpeed;
+            float resistedRecoilSpeed = strength * K.WALL_PUNCH_RECOIL_IMPULSE / K.RAGDOLL_MASS;
             vel.x -= forward.x * resistedRecoilSpeed; vel.y -= forward.y * resistedRecoilSpeed;
             knockbackTimer = Math.Max(knockbackTimer, 0.12f + 0.18f * strength);
         }
 
         public void OnHitByAttack(float strength, Vec3 impulseVelocity)
         {
-            const float maximumHitKnockbackDuration = 0.4f;
             const float minimumHitInputFraction = 0.25f;
             if (IsInvulnerable()) return;
             ClearNormalPunchCharge(); ClearSelfParryInstantCharge(); vel.AddLocal(impulseVelocity);
             // Knockback lasts 0.4 × (0.25 + 0.75 × strength): 0.1 s at strength 0 and 0.4 s at
             // strength 1.
-            knockbackTimer = Math.Max(knockbackTimer, maximumHitKnockbackDuration * (minimumHitInputFraction + (1f - minimumHitInputFraction) * FMath.Clamp01(strength)));
+            knockbackTimer = Math.Max(knockbackTimer, K.KNOCKBACK_DURATION * (minimumHitInputFraction + (1f - minimumHitInputFraction) * FMath.Clamp01(strength)));
             if (isGrabbing || isHoldingGrabbed) EndGrab(true);
         }
         void StartCriticalDash(Vec3 forward, float speed, float duration)
@@ -1028,64 +1014,55 @@ namespace BeltaLin.Core
             if (!isOverchargeDashing || flatten) return;
             // A non-flattening hit cuts speed to 65% before ending the dash into a slide or
             // momentum.
-            overchargeDashSpeed *= 0.65f; vel.x = overchargeDashDir.x * overchargeDashSpeed; vel.y = overchargeDashDir.y * overchargeDashSpeed;
+            overchargeDashSpeed *= K.RAILING_PLAYER_HIT_MOMENTUM_RETENTION; vel.x = overchargeDashDir.x * overchargeDashSpeed; vel.y = overchargeDashDir.y * overchargeDashSpeed;
             StopOverchargeDash(true);
         }
 
         float AirKickDashSpeedAtTime(float time)
         {
-            const float dashRampSeconds = 1.15f;
             const float dashDecelerationSeconds = 1.85f;
-            const float dashMaximumLifetimeSeconds = 3f;
-            float launchedKickEntryFraction = airKickDashInitialSpeed * 0.84f;
-            float launchedKickPeakFraction = airKickDashInitialSpeed * 1.32f;
+            float entrySpeed = airKickDashInitialSpeed * K.AIR_KICK_DASH_START_SPEED_MULTIPLIER;
+            float peakSpeed = airKickDashInitialSpeed * K.AIR_KICK_DASH_MAX_SPEED_MULTIPLIER;
             // Speed ramps from 0.84 to 1.32 times the initial speed over 1.15 s, then falls
             // linearly to zero at 3 s. For an initial speed of 100 this goes 84, then 132, then 0.
-            if (time <= dashRampSeconds)
-                return launchedKickEntryFraction + (launchedKickPeakFraction - launchedKickEntryFraction) * FMath.Smoothstep01(time / dashRampSeconds);
-            if (time >= dashMaximumLifetimeSeconds) return 0f;
-            float elapsedDecay = time - dashRampSeconds;
+            if (time <= K.AIR_KICK_DASH_RAMP_TIME)
+                return entrySpeed + (peakSpeed - entrySpeed) * FMath.Smoothstep01(time / K.AIR_KICK_DASH_RAMP_TIME);
+            if (time >= K.AIR_KICK_DASH_STOP_TIME) return 0f;
+            float elapsedDecay = time - K.AIR_KICK_DASH_RAMP_TIME;
             float progress = elapsedDecay / dashDecelerationSeconds;
-            return launchedKickPeakFraction * (1f - progress);
+            return peakSpeed * (1f - progress);
         }
 
         public float AirKickImpactScale()
         {
-            const float dashRampSeconds = 1.15f;
-            const float impactBaseline = 0.1f;
             const float timeImpactGain = 1.25f;
-            const float speedCompensationLimit = 0.18f;
-            float launchedKickEntryFraction = airKickDashInitialSpeed * 0.84f;
-            float launchedKickPeakFraction = airKickDashInitialSpeed * 1.32f;
-            float speedFraction = FMath.Clamp01((airKickDashSpeed - launchedKickEntryFraction) / Math.Max(0.001f, launchedKickPeakFraction - launchedKickEntryFraction));
-            float rampFraction = FMath.Smoothstep01(airKickDashTimer / dashRampSeconds);
+            float entrySpeed = airKickDashInitialSpeed * K.AIR_KICK_DASH_START_SPEED_MULTIPLIER;
+            float peakSpeed = airKickDashInitialSpeed * K.AIR_KICK_DASH_MAX_SPEED_MULTIPLIER;
+            float speedFraction = FMath.Clamp01((airKickDashSpeed - entrySpeed) / Math.Max(0.001f, peakSpeed - entrySpeed));
+            float rampFraction = FMath.Smoothstep01(airKickDashTimer / K.AIR_KICK_DASH_RAMP_TIME);
             float movement = Math.Max(rampFraction, speedFraction);
             // With full movement this reaches 0.1 + 1.25 + 0.18 × momentum, so at most 1.53.
-            return impactBaseline + timeImpactGain * movement * movement + speedCompensationLimit * airKickDashMomentumScale * movement;
+            return K.AIR_KICK_DASH_MIN_IMPACT_SCALE + timeImpactGain * movement * movement + K.AIR_KICK_DASH_MOMENTUM_IMPACT_BONUS * airKickDashMomentumScale * movement;
         }
 
         void StartAirKickDash(Vec3 direction, float chargeValue, Vec3 startVelocity)
         {
-            const float fullTypingCarrySpeed = 42f;
-            const float airKickReferenceCarrySpeed = 8f;
-            const float minimumAirKickSpeed = 78f;
-            const float airKickCarryRetention = 0.84f;
             if (isLimp || isAirKickDashing) return;
             var normalized = direction.Normalized();
             // A zero-length direction cannot be normalised, so no kick starts.
             if (normalized.Length() < 0.5f) return;
             float carriedSpeed = Math.Max(0f, startVelocity.Dot(normalized));
             float totalLaunchSpeed = startVelocity.Length();
-            float excessCarrySpeed = Math.Max(0.001f, fullTypingCarrySpeed - airKickReferenceCarrySpeed);
+            float excessCarrySpeed = Math.Max(0.001f, K.AIR_KICK_DASH_MOMENTUM_FULL_SPEED - K.AIR_KICK_DASH_MOMENTUM_MIN_SPEED);
             // Momentum scale goes from 0 at a carried speed of 8 to 1 at 42, using smoothstep.
-            float momentumScale = FMath.Smoothstep01((carriedSpeed - airKickReferenceCarrySpeed) / excessCarrySpeed);
+            float momentumScale = FMath.Smoothstep01((carriedSpeed - K.AIR_KICK_DASH_MOMENTUM_MIN_SPEED) / excessCarrySpeed);
             StopLandingSlide();
             isAirKickDashing = true; dashCancelMomentumActive = false; airKickDashCharge = chargeValue; airKickDashTimer = 0f; airKickDashMomentumScale = momentumScale;
-            float directionMinimum = minimumAirKickSpeed + 18f * momentumScale;
+            float directionMinimum = K.AIR_KICK_DASH_BASE_SPEED + K.AIR_KICK_DASH_MOMENTUM_SPEED_BONUS * momentumScale;
             // Dividing by 0.84 means the ramp's 0.84 entry fraction matches the speed already
             // carried, so the kick never starts slower than the motion that came before it.
-            float inheritedLaunchSpeed = Math.Max(directionMinimum, carriedSpeed / airKickCarryRetention);
-            airKickDashInitialSpeed = Math.Max(inheritedLaunchSpeed, totalLaunchSpeed / airKickCarryRetention);
+            float inheritedLaunchSpeed = Math.Max(directionMinimum, carriedSpeed / K.AIR_KICK_DASH_START_SPEED_MULTIPLIER);
+            airKickDashInitialSpeed = Math.Max(inheritedLaunchSpeed, totalLaunchSpeed / K.AIR_KICK_DASH_START_SPEED_MULTIPLIER);
             airKickDashSpeed = AirKickDashSpeedAtTime(0f); airKickDir = normalized.Copy(); airKickHomingValid = airKickLocked;
             inRocketPunchFlight = false; isRocketPunchAscending = false; rocketPunchHorizontalBoostActive = false;
             vel = normalized.Mul(airKickDashSpeed);
@@ -1112,12 +1089,11 @@ namespace BeltaLin.Core
 
         void AirKickWhiff(Vec3 normal)
         {
-            const float dashRampSeconds = 1.15f;
             const float lightWhiffRisk = 0.85f;
             const float heavyWhiffRisk = 1.4f;
             const float lightKnockdownSeconds = 1.2f;
             const float heavyKnockdownSeconds = 2f;
-            float dashTime = FMath.Smoothstep01(airKickDashTimer / dashRampSeconds);
+            float dashTime = FMath.Smoothstep01(airKickDashTimer / K.AIR_KICK_DASH_RAMP_TIME);
             float whiffRiskMultiplier = FMath.Lerp(lightWhiffRisk, heavyWhiffRisk, dashTime);
             // Speed into the surface is removed and the rest halved before the knockdown.
             StopAirKickDash(); vel = vel.Sub(normal.Mul(vel.Dot(normal))); vel = vel.Mul(0.5f);
@@ -1151,32 +1127,26 @@ namespace BeltaLin.Core
 
         float DiveSpeedAtTime(float time)
         {
-            const float diveAccelerationMultiplier = 1.55f;
-            const float preservedLaunchFraction = 0.86f;
-            const float accelerationSeconds = 0.78f;
-            float startingSpeed = rocketPunchInitialSpeed * preservedLaunchFraction;
+            float startingSpeed = rocketPunchInitialSpeed * K.ROCKET_PUNCH_DIVE_START_SPEED_MULTIPLIER;
             // Dive speed eases from 0.86 to 1.55 times the launch speed over 0.78 s and keeps
             // rising past that. For launch speed 40 this is 34.4, then 62, then 89.6 at 1.56 s.
-            float targetSpeed = rocketPunchInitialSpeed * diveAccelerationMultiplier;
-            return UnboundedRampSpeedAtTime(time, startingSpeed, targetSpeed, accelerationSeconds);
+            float targetSpeed = rocketPunchInitialSpeed * K.ROCKET_PUNCH_DIVE_MAX_SPEED_MULTIPLIER;
+            return UnboundedRampSpeedAtTime(time, startingSpeed, targetSpeed, K.ROCKET_PUNCH_DIVE_RAMP_TIME);
         }
 
         float DiveImpactIntensity(float impactZ, float impactSpeed)
         {
-            const float preservedLaunchFraction = 0.86f;
-            const float maximumSpeedMultiplier = 1.55f;
             const float speedIntensityGain = 0.25f;
             const float mapHeightIntensityGain = 0.1f;
             const float heightIntensityReferenceUnits = 24f;
-            const float maximumReportedIntensity = 1.35f;
-            float startingSpeed = rocketPunchInitialSpeed * preservedLaunchFraction;
-            float maximumSpeed = rocketPunchInitialSpeed * maximumSpeedMultiplier;
+            float startingSpeed = rocketPunchInitialSpeed * K.ROCKET_PUNCH_DIVE_START_SPEED_MULTIPLIER;
+            float maximumSpeed = rocketPunchInitialSpeed * K.ROCKET_PUNCH_DIVE_MAX_SPEED_MULTIPLIER;
             float chargeIntensity = FMath.Clamp(rocketPunchCharge, 0.75f, 1f);
             // Extra speed adds up to 0.25 and each 24 units of fall height adds up to 0.1. The
             // total is clamped to between 0.75 and 1.35.
             float speedIntensity = FMath.Smoothstep01((impactSpeed - startingSpeed) / Math.Max(0.001f, maximumSpeed - startingSpeed)) * speedIntensityGain;
             float heightIntensity = FMath.Smoothstep01(Math.Max(0f, rocketPunchStartZ - impactZ) / heightIntensityReferenceUnits) * mapHeightIntensityGain;
-            return FMath.Clamp(chargeIntensity + speedIntensity + heightIntensity, 0.75f, maximumReportedIntensity);
+            return FMath.Clamp(chargeIntensity + speedIntensity + heightIntensity, 0.75f, K.ROCKET_PUNCH_DIVE_MAX_IMPACT_INTENSITY);
         }
 
         void FinishDive(Vec3 point, bool obstacle)
@@ -1193,7 +1163,7 @@ namespace BeltaLin.Core
         public void ResolveDiveImpact(bool hitAnyone)
         {
             if (!awaitingDiveResolution) return; awaitingDiveResolution = false;
-            if (!hitAnyone && whiffKnockdowns) EnterRagdoll(3f, true);
+            if (!hitAnyone && whiffKnockdowns) EnterRagdoll(K.DIVE_WHIFF_RAGDOLL_SECONDS, true);
         }
 
         void UpdateSpecialMoves(float dt)
@@ -1202,7 +1172,7 @@ namespace BeltaLin.Core
             {
                 rocketPunchAscentTimer += dt;
                 // The ascent ends at the peak or after 2 s.
-                if (vel.z <= 0f || rocketPunchAscentTimer >= 2f) { isRocketPunchAscending = false; rocketPunchAscentCharge = 0f; }
+                if (vel.z <= 0f || rocketPunchAscentTimer >= K.ROCKET_PUNCH_ASCENT_MAX_TIME) { isRocketPunchAscending = false; rocketPunchAscentCharge = 0f; }
             }
             if (isRocketPunchDiving)
             {
@@ -1230,14 +1200,14 @@ namespace BeltaLin.Core
                 const float impactIntensityBaseline = 0.55f;
                 const float impactReferenceSpeed = 32f;
                 const float maximumImpactIntensity = 1.15f;
-                const float grabCooldownSeconds = 2f;
                 const float downwardSteeringMinimumPitch = -0.35f;
                 piledriverTimer += dt;
-                float pileSpeed = UnboundedRampSpeedAtTime(piledriverTimer, 68f, 118f, 0.52f);
+                float pileSpeed = UnboundedRampSpeedAtTime(piledriverTimer, K.PLAYER_GRAB_PILEDRIVER_TRAVEL_MIN_SPEED,
+                    K.PLAYER_GRAB_PILEDRIVER_TRAVEL_MAX_SPEED, K.PLAYER_GRAB_PILEDRIVER_TRAVEL_RAMP_TIME);
                 // The 0.05 s grace skips contact on the tick the piledriver starts.
                 if ((env.groundSupport || env.contact) && piledriverTimer > impactGraceSeconds)
                 {
-                    isPiledriving = false; vel = new Vec3(); grabCooldown = grabCooldownSeconds;
+                    isPiledriving = false; vel = new Vec3(); grabCooldown = K.PLAYER_GRAB_COOLDOWN;
                     var e = EmitEvent(EventType.PiledriverImpact);
                     // Intensity is 0.55 + speed/32, capped at 1.15.
                     e.value = Math.Min(maximumImpactIntensity, impactIntensityBaseline + pileSpeed / impactReferenceSpeed);
@@ -1247,9 +1217,6 @@ namespace BeltaLin.Core
             }
             if (isAirKickDashing)
             {
-                const float lockTurnRatePerSecond = 0.38397247f;
-                const float maximumHomingAngle = 1.0471976f;
-                const float dashRampSeconds = 1.15f;
                 const float dashTimeoutSeconds = 10f;
                 airKickDashTimer += dt;
                 airKickDashSpeed = AirKickDashSpeedAtTime(airKickDashTimer);
@@ -1257,53 +1224,47 @@ namespace BeltaLin.Core
                 {
                     var toward = airKickHomingTarget.Sub(env.position).Normalized();
                     float angle = FMath.Acos(FMath.Clamp(toward.Dot(airKickDir), -1f, 1f));
-                    if (angle > maximumHomingAngle) airKickHomingValid = false;
+                    if (angle > K.AIR_KICK_HOMING_MAX_OFF_AXIS) airKickHomingValid = false;
                     else if (angle > 0.0001f)
                     {
                         // The blend limits turning to about 0.384 rad per second. Targets more
                         // than 60° (1.047 rad) off the current direction are dropped.
-                        float blend = Math.Min(1f, lockTurnRatePerSecond * dt / angle);
+                        float blend = Math.Min(1f, K.AIR_KICK_HOMING_TURN_RATE * dt / angle);
                         airKickDir = airKickDir.Mul(1f - blend).Add(toward.Mul(blend)).Normalized();
                     }
                 }
                 // Ground support is ignored for the first 0.14 s so a kick from near the floor is
                 // not ended straight away.
-                bool ended = false; bool supportLost = airKickDashTimer >= 0.14f && env.groundSupport;
+                bool ended = false; bool supportLost = airKickDashTimer >= K.AIR_KICK_DASH_LANDING_WHIFF_ARM_TIME && env.groundSupport;
                 if (env.contact || supportLost)
                 {
                     Vec3 normal = env.contact ? env.contactNormal : env.groundNormal; float normalSpeed = -vel.Dot(normal);
                     // The impact speed needed depends on surface slope: 6 for walls, 7.5 for steep
                     // slopes, and 3 for floors after 0.14 s.
-                    bool resolveImpact = normal.z <= 0.35f ? normalSpeed >= 6f : (normal.z < 0.7f ? normalSpeed >= 7.5f : airKickDashTimer >= 0.14f && normalSpeed >= 3f);
+                    bool resolveImpact = normal.z <= K.AIR_KICK_DASH_WALL_WHIFF_MAX_NORMAL_UP
+                        ? normalSpeed >= K.AIR_KICK_DASH_WALL_WHIFF_MIN_APPROACH_SPEED
+                        : (normal.z < K.AIR_KICK_DASH_LANDING_MIN_NORMAL_UP
+                            ? normalSpeed >= K.AIR_KICK_DASH_SLOPE_WHIFF_MIN_APPROACH_SPEED
+                            : airKickDashTimer >= K.AIR_KICK_DASH_LANDING_WHIFF_ARM_TIME && normalSpeed >= K.AIR_KICK_DASH_LANDING_WHIFF_MIN_APPROACH_SPEED);
                     if (resolveImpact) { if (!TrySurfaceParryRebound(normal, false)) AirKickWhiff(normal); ended = true; }
-                    else if (supportLost && normal.z >= 0.7f) { StopAirKickDash(); ended = true; }
+                    else if (supportLost && normal.z >= K.AIR_KICK_DASH_LANDING_MIN_NORMAL_UP) { StopAirKickDash(); ended = true; }
                 }
                 if (!ended && isAirKickDashing)
                 {
                     if (airKickDashTimer > dashTimeoutSeconds || airKickDashSpeed <= 0.01f) StopAirKickDash();
-                    else if (airKickDashTimer <= dashRampSeconds) vel = airKickDir.Mul(airKickDashSpeed);
+                    else if (airKickDashTimer <= K.AIR_KICK_DASH_RAMP_TIME) vel = airKickDir.Mul(airKickDashSpeed);
                     else { vel.x = airKickDir.x * airKickDashSpeed; vel.y = airKickDir.y * airKickDashSpeed; }
                 }
             }
             if (isOverchargeDashing)
             {
-                const float megaBoostInputSeconds = 1f;
-                const float movementReferenceSpeed = 68f;
-                const float movementRangeSpeed = 240f;
-                const float flatTurnRate = 4.25f;
-                const float preservedSpeedTurnRate = 0.24f;
                 const float impactParryWindowSeconds = 0.16f;
                 const float megaBoostSpeedMultiplier = 2f;
-                const float projectileReverseFloor = 42f;
-                const float perpendicularReverseFloor = 280f;
-                const float perpendicularSpeedRetention = 1.1f;
-                const float landingBounceSeconds = 0.34f;
-                const float verticalLimit = 4f;
                 // Holding parry alone for 1 s doubles the dash speed once per dash.
                 if (input.parrying && !input.charging && !input.grabbing && !overchargeDashMegaBoostInputConsumed)
                 {
                     overchargeDashMegaBoostInputTime += dt;
-                    if (overchargeDashMegaBoostInputTime >= megaBoostInputSeconds)
+                    if (overchargeDashMegaBoostInputTime >= K.OVERCHARGE_DASH_MEGA_BOOST_HOLD)
                     {
                         overchargeDashMegaBoostInputConsumed = true; overchargeDashMegaBoostActive = true; overchargeDashSpeed *= megaBoostSpeedMultiplier;
                         Emit(EventType.RailingMegaBoost, 0f, overchargeDashSpeed, false, 0);
@@ -1317,10 +1278,10 @@ namespace BeltaLin.Core
                 {
                     float currentYaw = FMath.Atan2(overchargeDashDir.x, overchargeDashDir.y);
                     float yawDelta = FMath.WrapAngle(input.yaw - currentYaw);
-                    float speedSpan = Math.Max(0.001f, movementRangeSpeed - movementReferenceSpeed);
-                    float speedProgress = FMath.Clamp01((overchargeDashSpeed - movementReferenceSpeed) / speedSpan);
+                    float speedSpan = Math.Max(0.001f, K.RAILING_MAX_TRAVEL_SPEED - K.RAILING_MIN_TRAVEL_SPEED);
+                    float speedProgress = FMath.Clamp01((overchargeDashSpeed - K.RAILING_MIN_TRAVEL_SPEED) / speedSpan);
                     // The turn rate falls from 4.25 rad/s at speed 68 to 0.24 rad/s at 240.
-                    float turnRate = FMath.Lerp(flatTurnRate, preservedSpeedTurnRate, speedProgress);
+                    float turnRate = FMath.Lerp(K.OVERCHARGE_DASH_MAX_TURN_RATE, K.OVERCHARGE_DASH_MIN_TURN_RATE, speedProgress);
                     float maxTurn = Math.Max(0f, turnRate * dt);
                     float newYaw = currentYaw + FMath.Clamp(yawDelta, -maxTurn, maxTurn);
                     overchargeDashDir = new Vec3(FMath.Sin(newYaw), FMath.Cos(newYaw), 0f);
@@ -1334,7 +1295,7 @@ namespace BeltaLin.Core
                         overchargeDashImpactParryTimer = 0f;
                         overchargeDashDir = overchargeDashDir.Neg();
                         overchargeDashSpeed *= 2f; overchargeDashMegaBoostActive = true; overchargeDashMegaBoostInputConsumed = true;
-                        parryCooldown = 0f; GrantInstantPunchCharge(); Emit(EventType.ParrySuccess, 0f, 0f, false, 2);
+                        parryCooldown = 0f; GrantInstantPunchCharge(); Emit(EventType.ParrySuccess, 0f, 0f, false, Event.PARRY_SURFACE);
                         Emit(EventType.RailingMegaBoost, 0f, overchargeDashSpeed, false, 0);
                     }
                     else
@@ -1344,18 +1305,18 @@ namespace BeltaLin.Core
                         var reflected = incoming.Sub(wallNormal.Mul(2f * incoming.Dot(wallNormal))).Normalized();
                         // Bounce speed is 1.1 × dash speed, clamped to between 42 and 280; for
                         // example, 100 gives 110.
-                        float reverseSpeed = FMath.Clamp(overchargeDashSpeed * perpendicularSpeedRetention, projectileReverseFloor, perpendicularReverseFloor);
+                        float reverseSpeed = FMath.Clamp(overchargeDashSpeed * K.OVERCHARGE_DASH_BOUNCE_SPEED_SCALE, K.OVERCHARGE_DASH_BOUNCE_MIN_SPEED, K.OVERCHARGE_DASH_BOUNCE_MAX_SPEED);
                         float bounceProgress = RailingTuningProgress(overchargeDashLaunchChargeTime);
                         StopOverchargeDash(false);
                         vel = new Vec3(reflected.x * reverseSpeed, reflected.y * reverseSpeed, 0f);
-                        knockbackTimer = Math.Max(knockbackTimer, landingBounceSeconds);
+                        knockbackTimer = Math.Max(knockbackTimer, K.OVERCHARGE_DASH_BOUNCE_KNOCKBACK);
                         var e = EmitEvent(EventType.RailingBounce); e.value = reverseSpeed; e.flag = wasMegaBoosted; e.strength = bounceProgress;
                         e.position = env.contactPoint.Copy(); e.direction = wallNormal.Copy();
                     }
                 }
                 // The dash overwrites horizontal velocity every tick and clamps vertical speed to
                 // ±4.
-                if (isOverchargeDashing) { vel.x = overchargeDashDir.x * overchargeDashSpeed; vel.y = overchargeDashDir.y * overchargeDashSpeed; vel.z = FMath.Clamp(vel.z, -verticalLimit, verticalLimit); }
+                if (isOverchargeDashing) { vel.x = overchargeDashDir.x * overchargeDashSpeed; vel.y = overchargeDashDir.y * overchargeDashSpeed; vel.z = FMath.Clamp(vel.z, -K.OVERCHARGE_DASH_MAX_VERTICAL, K.OVERCHARGE_DASH_MAX_VERTICAL); }
             }
         }
 
@@ -1383,59 +1344,43 @@ namespace BeltaLin.Core
         void BeginMomentumFlight(float horizontalSpeed) { inRocketPunchFlight = true; momentumOnlyFlight = true; rocketPunchLaunchSpeed = horizontalSpeed; }
         void BeginGroundPunchHop(float horizontalSpeed)
         {
-            const float heavyArmorGroundHopDelaySeconds = 0.34f;
-            BeginMomentumFlight(horizontalSpeed); takeoffGraceTimer = heavyArmorGroundHopDelaySeconds;
+            BeginMomentumFlight(horizontalSpeed); takeoffGraceTimer = K.GROUND_PUNCH_HOP_TAKEOFF_GRACE;
         }
         void StartFlip()
         {
-            flipTimer = 0.5f; Emit(EventType.Flip);
+            flipTimer = K.PLAYER_ACROBATIC_FLIP_DURATION; Emit(EventType.Flip);
         }
 
         bool TryApplyStandingGroundSelfParryBounce()
         {
-            const float downwardSteeringMinimumPitch = -0.5f;
-            const float afterFlatFloorHorizontalVelocityScale = 1.1f;
-            const float heavyArmorVerticalLaunchSpeed = 13.5f;
-            if (input.pitch > downwardSteeringMinimumPitch || isRocketPunchDiving || isAirKickDashing || isLimp) return false;
-            if (!(grounded || env.groundSupport || env.groundClearance <= 0.25f) || env.groundNormal.z < 0.45f) return false;
-            vel.x *= afterFlatFloorHorizontalVelocityScale;
-            vel.y *= afterFlatFloorHorizontalVelocityScale;
-            vel.z = Math.Max(vel.z, heavyArmorVerticalLaunchSpeed); float launchSpeed = FMath.Hypot(vel.x, vel.y);
-            StopLandingSlide(); hasUsedRocketPunchInAir = false; StartFlip(); BeginGroundPunchHop(launchSpeed); MarkParrySuccessful(1);
+            if (input.pitch > K.GROUND_PARRY_LOOK_DOWN_PITCH || isRocketPunchDiving || isAirKickDashing || isLimp) return false;
+            if (!(grounded || env.groundSupport || env.groundClearance <= K.GROUND_SUPPORT_CLEARANCE_EPSILON) || env.groundNormal.z < K.SURFACE_PARRY_FLOOR_MIN_NORMAL_UP) return false;
+            vel.x *= K.SURFACE_PARRY_FLOOR_HORIZONTAL_SPEED_MULTIPLIER;
+            vel.y *= K.SURFACE_PARRY_FLOOR_HORIZONTAL_SPEED_MULTIPLIER;
+            vel.z = Math.Max(vel.z, K.GROUND_PUNCH_HOP_LAUNCH_VELOCITY); float launchSpeed = FMath.Hypot(vel.x, vel.y);
+            StopLandingSlide(); hasUsedRocketPunchInAir = false; StartFlip(); BeginGroundPunchHop(launchSpeed); MarkParrySuccessful(Event.PARRY_GROUND);
             return true;
         }
 
         bool TrySurfaceParryRebound(Vec3 normalIn, bool afterDive)
         {
-            const int surfaceParrySuccessKind = 2;
-            const float inheritedHorizontalSpeedScale = 1.1f;
-            const float airKickSurfaceEntrySpeedScale = 0.775f;
-            const float ordinarySurfaceEntrySpeedScale = 1.175f;
-            const float maximumConservationReboundSpeed = 90f;
-            const float airKickMaximumReboundSpeed = 42f;
-            const float boundedFloorLiftingSpeed = 8.1f;
-            const float minimumReboundLiftingSpeed = 3.5f;
-            const float reverseSurfaceMaximumLiftingSpeed = 5f;
-            const float heavyArmorGroundHopDelaySeconds = 0.34f;
-            const float floorPropulsionRejectionCosine = 0.45f;
             if (!isParrying || !parryIsSurface || parryTimer <= 0f) return false;
             // After a dive, the approach speed uses the dive speed, so the rebound does not depend
             // on velocity already zeroed at contact.
-            var attacker = normalIn.Copy(); var startingVelocity = afterDive ? new Vec3(vel.x, vel.y, -Math.Max(rocketPunchDiveSpeed, -vel.z)) : vel.Copy();
-            float approach = -startingVelocity.Dot(attacker);
-            const float airKickMinimumApproachSpeed = 4.5f;
+            var normal = normalIn.Copy(); var startingVelocity = afterDive ? new Vec3(vel.x, vel.y, -Math.Max(rocketPunchDiveSpeed, -vel.z)) : vel.Copy();
+            float approach = -startingVelocity.Dot(normal);
             // Approach speed below 4.5 does not count as a rebound, and the parry stays open.
-            if (approach < airKickMinimumApproachSpeed) return false;
+            if (approach < K.SURFACE_PARRY_MIN_APPROACH_SPEED) return false;
             bool reverseAirKick = isAirKickDashing;
             bool reverseSurface = reverseAirKick || afterDive;
             // A normal with z above 0.45 counts as floor and gives a hop rather than a reflection.
-            bool floorPropulsion = attacker.z > floorPropulsionRejectionCosine;
+            bool floorPropulsion = normal.z > K.SURFACE_PARRY_FLOOR_MIN_NORMAL_UP;
             Vec3 reboundVelocity = new Vec3();
             if (floorPropulsion)
             {
-                reboundVelocity.x = startingVelocity.x * inheritedHorizontalSpeedScale;
-                reboundVelocity.y = startingVelocity.y * inheritedHorizontalSpeedScale;
-                reboundVelocity.z = boundedFloorLiftingSpeed;
+                reboundVelocity.x = startingVelocity.x * K.SURFACE_PARRY_FLOOR_HORIZONTAL_SPEED_MULTIPLIER;
+                reboundVelocity.y = startingVelocity.y * K.SURFACE_PARRY_FLOOR_HORIZONTAL_SPEED_MULTIPLIER;
+                reboundVelocity.z = K.SURFACE_PARRY_FLOOR_MIN_UPWARD_VELOCITY;
                 if (afterDive)
                 {
                     float fallDistance = Math.Max(0f, rocketPunchStartZ - env.position.z);
@@ -1447,31 +1392,31 @@ namespace BeltaLin.Core
             }
             else
             {
-                float surfaceEntryScale = reverseAirKick ? airKickSurfaceEntrySpeedScale : ordinarySurfaceEntrySpeedScale;
-                reboundVelocity = startingVelocity.Sub(attacker.Mul(2f * startingVelocity.Dot(attacker))).Mul(surfaceEntryScale);
-                float reboundHorizontalSpeed = reboundVelocity.Length();
+                float surfaceEntryScale = reverseAirKick ? K.AIR_KICK_SURFACE_PARRY_REBOUND_MULTIPLIER : K.SURFACE_PARRY_REBOUND_MULTIPLIER;
+                reboundVelocity = startingVelocity.Sub(normal.Mul(2f * startingVelocity.Dot(normal))).Mul(surfaceEntryScale);
+                float reboundSpeed = reboundVelocity.Length();
                 // A reflected rebound is capped at 90 overall. Air kick rebounds are also capped
                 // at 42 horizontally.
-                if (reboundHorizontalSpeed > maximumConservationReboundSpeed) reboundVelocity = reboundVelocity.Mul(maximumConservationReboundSpeed / reboundHorizontalSpeed);
+                if (reboundSpeed > K.SURFACE_PARRY_MAX_REBOUND_SPEED) reboundVelocity = reboundVelocity.Mul(K.SURFACE_PARRY_MAX_REBOUND_SPEED / reboundSpeed);
                 if (reverseAirKick)
                 {
                     float resultingHorizontalSpeed = FMath.Hypot(reboundVelocity.x, reboundVelocity.y);
-                    if (resultingHorizontalSpeed > airKickMaximumReboundSpeed)
+                    if (resultingHorizontalSpeed > K.AIR_KICK_SURFACE_PARRY_MAX_HORIZONTAL_SPEED)
                     {
-                        float reboundScale = airKickMaximumReboundSpeed / resultingHorizontalSpeed;
+                        float reboundScale = K.AIR_KICK_SURFACE_PARRY_MAX_HORIZONTAL_SPEED / resultingHorizontalSpeed;
                         reboundVelocity.x *= reboundScale;
                         reboundVelocity.y *= reboundScale;
                     }
                 }
                 // Vertical lift is at least 3.5, and at most 5 after a kick or dive.
-                reboundVelocity.z = Math.Max(reboundVelocity.z, minimumReboundLiftingSpeed);
-                if (reverseSurface) reboundVelocity.z = Math.Min(reboundVelocity.z, reverseSurfaceMaximumLiftingSpeed);
+                reboundVelocity.z = Math.Max(reboundVelocity.z, K.SURFACE_PARRY_MIN_UPWARD_VELOCITY);
+                if (reverseSurface) reboundVelocity.z = Math.Min(reboundVelocity.z, K.SURFACE_PARRY_SPECIAL_WALL_MAX_UPWARD_VELOCITY);
             }
             if (isAirKickDashing) StopAirKickDash();
             if (isRocketPunchDiving) { isRocketPunchDiving = false; rocketPunchDiveTimer = 0f; rocketPunchDiveSpeed = 0f; rocketPunchHorizontalBoostActive = false; }
-            isRocketPunchAscending = false; StopLandingSlide(); vel = reboundVelocity; knockbackTimer = Math.Max(knockbackTimer, 0.16f);
-            hasUsedRocketPunchInAir = false; takeoffGraceTimer = heavyArmorGroundHopDelaySeconds; StartFlip(); BeginMomentumFlight(FMath.Hypot(reboundVelocity.x, reboundVelocity.y)); lastSurfaceParryFloor = floorPropulsion;
-            MarkParrySuccessful(surfaceParrySuccessKind);
+            isRocketPunchAscending = false; StopLandingSlide(); vel = reboundVelocity; knockbackTimer = Math.Max(knockbackTimer, K.SURFACE_PARRY_KNOCKBACK);
+            hasUsedRocketPunchInAir = false; takeoffGraceTimer = K.GROUND_PUNCH_HOP_TAKEOFF_GRACE; StartFlip(); BeginMomentumFlight(FMath.Hypot(reboundVelocity.x, reboundVelocity.y)); lastSurfaceParryFloor = floorPropulsion;
+            MarkParrySuccessful(Event.PARRY_SURFACE);
             return true;
         }
 
@@ -1490,14 +1435,14 @@ namespace BeltaLin.Core
                 {
                     isParrying = false; parryTimer = 0f;
                     // Only a standing parry that whiffs gives 0.15 s of endlag.
-                    if (!parrySucceededThisWindow && !parryIsSurface) { parryEndlag = 0.15f; Emit(EventType.ParryEndlag); }
+                    if (!parrySucceededThisWindow && !parryIsSurface) { parryEndlag = K.PARRY_ENDLAG_DURATION; Emit(EventType.ParryEndlag); }
                 }
             }
             if (!pressed || input.grabbing || isGrabbing || isOverchargeDashing) return;
             if (CanStartSurfaceParry() || (lateSurfaceTimer > 0f && parryCooldown <= 0f && !isParrying && !isLimp))
             {
-                isParrying = true; parryIsSurface = true; parryTimer = surfaceParryWindow; parrySucceededThisWindow = false; parryCooldown = 3f; parryEndlag = 0f;
-                Emit(EventType.ParryStart, 0f, 0f, false, 2);
+                isParrying = true; parryIsSurface = true; parryTimer = surfaceParryWindow; parrySucceededThisWindow = false; parryCooldown = K.PARRY_COOLDOWN_DURATION; parryEndlag = 0f;
+                Emit(EventType.ParryStart, 0f, 0f, false, Event.PARRY_SURFACE);
                 if (lateSurfaceTimer > 0f)
                 {
                     lateSurfaceTimer = 0f;
@@ -1510,11 +1455,11 @@ namespace BeltaLin.Core
             }
             else if (CanStartStandingParry())
             {
-                isParrying = true; parryIsSurface = false; parryTimer = 0.25f; parrySucceededThisWindow = false; parryCooldown = 3f;
-                Emit(EventType.ParryStart, 0f, 0f, false, 0);
+                isParrying = true; parryIsSurface = false; parryTimer = K.PARRY_WINDOW; parrySucceededThisWindow = false; parryCooldown = K.PARRY_COOLDOWN_DURATION;
+                Emit(EventType.ParryStart, 0f, 0f, false, Event.PARRY_STANDING);
                 // A downward standing parry that is not yet near the floor is buffered for 0.12 s
                 // and retried in UpdateTimers.
-                if (input.pitch <= -0.5f && !TryApplyStandingGroundSelfParryBounce()) standingGroundSelfParryBufferTimer = 0.12f;
+                if (input.pitch <= K.GROUND_PARRY_LOOK_DOWN_PITCH && !TryApplyStandingGroundSelfParryBounce()) standingGroundSelfParryBufferTimer = K.STANDING_GROUND_SELF_PARRY_BUFFER;
             }
         }
 
@@ -1528,17 +1473,17 @@ namespace BeltaLin.Core
         void StartGrabLunge()
         {
             // A grab after 7 s of charge is critical, which triples the throw speed.
-            grabCritical = chargeTime >= 7f; ClearNormalPunchCharge();
-            isGrabbing = true; grabTimer = 0.5f; grabYaw = input.yaw; grabStartedAirborne = IsAirborneForFullChargePunch(); grabInputBufferTimer = 0f;
+            grabCritical = chargeTime >= K.CRITICAL_FIST_CHARGE_TIME; ClearNormalPunchCharge();
+            isGrabbing = true; grabTimer = K.PLAYER_GRAB_SWIPE_DURATION; grabYaw = input.yaw; grabStartedAirborne = IsAirborneForFullChargePunch(); grabInputBufferTimer = 0f;
             isRocketPunchAscending = false; inRocketPunchFlight = false; StopLandingSlide();
             // A grounded lunge hops by 5 with a short takeoff grace so it leaves the floor.
-            if (!grabStartedAirborne) { vel.z = Math.Max(vel.z, 0f) + 5f; takeoffGraceTimer = 0.15f; }
+            if (!grabStartedAirborne) { vel.z = Math.Max(vel.z, 0f) + K.PLAYER_GRAB_LUNGE_GROUND_UP; takeoffGraceTimer = 0.15f; }
             Emit(EventType.GrabStart, 0f, 0f, grabStartedAirborne, 0);
         }
 
         void EndGrab(bool cooldown)
         {
-            isGrabbing = false; isHoldingGrabbed = false; grabTimer = 0f; grabHoldTimer = 0f; if (cooldown) grabCooldown = 2f;
+            isGrabbing = false; isHoldingGrabbed = false; grabTimer = 0f; grabHoldTimer = 0f; if (cooldown) grabCooldown = K.PLAYER_GRAB_COOLDOWN;
         }
 
         public void OnGrabCaught()
@@ -1558,15 +1503,12 @@ namespace BeltaLin.Core
         {
             const float pitchDownThreshold = -1.4707963f;
             const float grabThrowSteeringElevation = 0.3f;
-            const float grabThrowSpeed = 27f;
             const float criticalThrowSpeedMultiplier = 3f;
-            const float grabThrowSeconds = 0.2f;
-            const float grabCooldownSeconds = 2f;
-            float launchSpeed = grabThrowSpeed * (grabCritical ? criticalThrowSpeedMultiplier : 1f);
+            float launchSpeed = K.PLAYER_GRAB_THROW_FORCE * (grabCritical ? criticalThrowSpeedMultiplier : 1f);
             // Pitch of -1.47 rad or lower while airborne turns an air grab's throw into a
             // piledriver.
             bool aerialPiledriver = grabStartedAirborne && input.pitch <= pitchDownThreshold && IsAirborneForFullChargePunch();
-            isHoldingGrabbed = false; grabHoldTimer = 0f; throwTimer = grabThrowSeconds; grabCooldown = grabCooldownSeconds;
+            isHoldingGrabbed = false; grabHoldTimer = 0f; throwTimer = K.PLAYER_GRAB_THROW_DURATION; grabCooldown = K.PLAYER_GRAB_COOLDOWN;
             var e = EmitEvent(EventType.GrabThrow);
             var throwDirection = FMath.AimDirection(input.yaw, input.pitch); throwDirection.z += grabThrowSteeringElevation;
             e.direction = throwDirection.Normalized();
@@ -1578,18 +1520,15 @@ namespace BeltaLin.Core
 
         void UpdateGrab(float dt)
         {
-            const float grabPressBufferSeconds = 0.2f;
-            const float grabHoldSeconds = 0.5f;
             const float grabSteeringMinimumPitch = -0.6f;
             const float grabSteeringMaximumPitch = 0.9f;
-            const float grabLungeSpeed = 20f;
             bool grabPressed = input.grabbing && !previousGrabInput; bool parryPressed = input.parrying && !previousParryInput && !input.grabbing;
-            if (grabPressed) grabInputBufferTimer = grabPressBufferSeconds;
+            if (grabPressed) grabInputBufferTimer = K.PLAYER_GRAB_INPUT_BUFFER_DURATION;
             if (isPiledriving) return;
             if (isHoldingGrabbed)
             {
                 grabHoldTimer += dt; if (grounded) { vel.x = vel.y = 0f; }
-                if (grabHoldTimer >= grabHoldSeconds) ThrowGrabbed();
+                if (grabHoldTimer >= K.PLAYER_GRAB_HOLD_DURATION) ThrowGrabbed();
                 return;
             }
             // A press buffered for 0.2 s starts the lunge once cooldowns and blocking states
@@ -1602,15 +1541,15 @@ namespace BeltaLin.Core
                     vel.x *= 0.3f; vel.y *= 0.3f; EndGrab(true); Emit(EventType.GrabCancel); return;
                 }
                 grabTimer -= dt;
-                if (grabStartedAirborne) { var direction = FMath.AimDirection(grabYaw, FMath.Clamp(input.pitch, grabSteeringMinimumPitch, grabSteeringMaximumPitch)); vel = direction.Mul(grabLungeSpeed); }
-                else { var forward = FMath.YawForward(grabYaw); vel.x = forward.x * grabLungeSpeed; vel.y = forward.y * grabLungeSpeed; }
+                if (grabStartedAirborne) { var direction = FMath.AimDirection(grabYaw, FMath.Clamp(input.pitch, grabSteeringMinimumPitch, grabSteeringMaximumPitch)); vel = direction.Mul(K.PLAYER_GRAB_LUNGE_SPEED); }
+                else { var forward = FMath.YawForward(grabYaw); vel.x = forward.x * K.PLAYER_GRAB_LUNGE_SPEED; vel.y = forward.y * K.PLAYER_GRAB_LUNGE_SPEED; }
                 if (grabTimer <= 0f) { EndGrab(true); Emit(EventType.GrabMiss); }
             }
         }
 
         public void EnterRagdoll(float duration, bool hardKnockdown)
         {
-            EnterRagdoll(duration, hardKnockdown, 2f);
+            EnterRagdoll(duration, hardKnockdown, K.HARD_KNOCKDOWN_DURATION);
         }
 
         public void EnterRagdoll(float duration, bool hardKnockdown, float hardKnockdownSeconds)
@@ -1632,12 +1571,12 @@ namespace BeltaLin.Core
 
         void ExecuteAirTech(bool hasDirection, float dirX, float dirY)
         {
-            vel = vel.Mul(0.5f);
-            if (hasDirection) { vel.x += dirX * 18f; vel.y += dirY * 18f; }
-            vel.z = Math.Max(8f, vel.z);
+            vel = vel.Mul(K.AIRTECH_MOMENTUM_RETENTION);
+            if (hasDirection) { vel.x += dirX * K.AIRTECH_DASH_SPEED; vel.y += dirY * K.AIRTECH_DASH_SPEED; }
+            vel.z = Math.Max(K.AIRTECH_UPWARD_SPEED, vel.z);
             // An air tech halves velocity, gives at least 8 upward speed, blocks grabs for 1 s and
             // gives 0.25 s of invulnerability.
-            isLimp = false; airTechUsed = true; airTechInputLatched = false; airTechFromHardKnockdown = enteredHardKnockdown; airTechLaunchTimer = 0.3f; airTechInvulnTimer = 0.25f; grabSuppressTimer = 1f; takeoffGraceTimer = 0.34f; hardKnockdownTimer = 0f; StartFlip();
+            isLimp = false; airTechUsed = true; airTechInputLatched = false; airTechFromHardKnockdown = enteredHardKnockdown; airTechLaunchTimer = K.AIRTECH_LAUNCH_DURATION; airTechInvulnTimer = K.AIRTECH_INVINCIBILITY_DURATION; grabSuppressTimer = K.AIRTECH_GRAB_SUPPRESS_DURATION; takeoffGraceTimer = 0.34f; hardKnockdownTimer = 0f; StartFlip();
             Emit(EventType.AirTech); Emit(EventType.Recover);
         }
 
@@ -1647,7 +1586,7 @@ namespace BeltaLin.Core
             bool hardKnockdown = hardKnockdownTimer > 0f;
             // Only one midair parry is allowed per ragdoll, and none during a hard knockdown.
             if (input.parrying && !previousParryInput && !hardKnockdown && !midairParryUsedThisRagdoll) { midairParryWindowTimer = midairParryWindow; midairParryUsedThisRagdoll = true;
-                if (lateWallTimer > 0f) { lateWallTimer = 0f; midairParryWindowTimer = 0f; vel = lateWallVel.Sub(lateWallNormal.Mul(2f * lateWallVel.Dot(lateWallNormal))); isLimp = false; hardKnockdownTimer = 0f; midairParryInvulnTimer = Math.Max(midairParryInvulnTimer, 0.12f); StartFlip(); BeginMomentumFlight(FMath.Hypot(vel.x, vel.y)); MarkParrySuccessful(3); Emit(EventType.Recover); return; } }
+                if (lateWallTimer > 0f) { lateWallTimer = 0f; midairParryWindowTimer = 0f; vel = lateWallVel.Sub(lateWallNormal.Mul(2f * lateWallVel.Dot(lateWallNormal))); isLimp = false; hardKnockdownTimer = 0f; midairParryInvulnTimer = Math.Max(midairParryInvulnTimer, 0.12f); StartFlip(); BeginMomentumFlight(FMath.Hypot(vel.x, vel.y)); MarkParrySuccessful(Event.PARRY_RAGDOLL_WALL); Emit(EventType.Recover); return; } }
             if (!airTechUsed && !hardKnockdown)
             {
                 if (input.grabbing)
@@ -1671,15 +1610,15 @@ namespace BeltaLin.Core
                     float impact = -normalSpeed; bool backSideWall = normal.z <= 0.7f;
                     // Inside the parry window, a wall hit at 5 or faster reflects and recovers
                     // instead of taking damage.
-                    if (midairParryWindowTimer > 0f && backSideWall && impact >= 5f) { vel = vel.Sub(normal.Mul(2f * normalSpeed)); isLimp = false; hardKnockdownTimer = 0f; midairParryInvulnTimer = Math.Max(midairParryInvulnTimer, 0.12f); StartFlip(); BeginMomentumFlight(FMath.Hypot(vel.x, vel.y)); MarkParrySuccessful(3); Emit(EventType.Recover); return; }
-                    if (parryLateWindow > 0f && backSideWall && impact >= 5f && !midairParryUsedThisRagdoll && !hardKnockdown) { lateWallTimer = parryLateWindow; lateWallVel = vel.Copy(); lateWallNormal = normal.Copy(); }
-                    if (impact > 3f && collisionDamageCooldown <= 0f && airTechInvulnTimer <= 0f && !ragdollDamageSuppressed)
+                    if (midairParryWindowTimer > 0f && backSideWall && impact >= K.MIDAIR_PARRY_MIN_VELOCITY) { vel = vel.Sub(normal.Mul(2f * normalSpeed)); isLimp = false; hardKnockdownTimer = 0f; midairParryInvulnTimer = Math.Max(midairParryInvulnTimer, 0.12f); StartFlip(); BeginMomentumFlight(FMath.Hypot(vel.x, vel.y)); MarkParrySuccessful(Event.PARRY_RAGDOLL_WALL); Emit(EventType.Recover); return; }
+                    if (parryLateWindow > 0f && backSideWall && impact >= K.MIDAIR_PARRY_MIN_VELOCITY && !midairParryUsedThisRagdoll && !hardKnockdown) { lateWallTimer = parryLateWindow; lateWallVel = vel.Copy(); lateWallNormal = normal.Copy(); }
+                    if (impact > K.COLLISION_DAMAGE_MIN_SPEED && collisionDamageCooldown <= 0f && airTechInvulnTimer <= 0f && !ragdollDamageSuppressed)
                     {
-                        collisionDamageCooldown = 0.15f;
+                        collisionDamageCooldown = K.COLLISION_DAMAGE_COOLDOWN;
                         var e = EmitEvent(EventType.RagdollImpact);
                         // Damage is (impact - 3)^1.5 × 0.625; an impact of 7 gives 8 × 0.625 = 5.
                         // After each hit there is a 0.15 s cooldown.
-                        e.value = FMath.Pow(impact - 3f, 1.5f) * 0.625f;
+                        e.value = FMath.Pow(impact - K.COLLISION_DAMAGE_MIN_SPEED, 1.5f) * K.COLLISION_DAMAGE_SCALE;
                         e.strength = impact;
                         e.position = (env.contact ? env.contactPoint : env.position).Copy();
                         e.direction = normal.Copy();
@@ -1700,7 +1639,7 @@ namespace BeltaLin.Core
             float speed = vel.Length();
             // Recovery needs the timer to have run out, no hard knockdown and speed below 4. After
             // 12 s recovery is forced. Airborne recovery clamps horizontal speed to ±12.
-            if ((limpTimer <= 0f && !hardKnockdown && speed < 4f) || ragdollElapsed > 12f) { isLimp = false; if (!grounded) { vel.x = FMath.Clamp(vel.x, -12f, 12f); vel.y = FMath.Clamp(vel.y, -12f, 12f); } else airTechFromHardKnockdown = false; Emit(EventType.Recover); }
+            if ((limpTimer <= 0f && !hardKnockdown && speed < K.RAGDOLL_RECOVERY_SPEED) || ragdollElapsed > 12f) { isLimp = false; if (!grounded) { vel.x = FMath.Clamp(vel.x, -12f, 12f); vel.y = FMath.Clamp(vel.y, -12f, 12f); } else airTechFromHardKnockdown = false; Emit(EventType.Recover); }
         }
     }
 }
