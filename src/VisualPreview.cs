@@ -124,12 +124,12 @@ namespace BeltaLin
         private static Pose CreateIdlePose()
         {
             var pose = new Pose();
-            pose.parts[0].position = new Vec3(0f, 0.50f, 0f);
-            pose.parts[1].position = new Vec3(0f, 1.30f, 0f);
-            pose.parts[2].position = new Vec3(-0.70f, 1.00f, 0f);
-            pose.parts[3].position = new Vec3(0.70f, 1.00f, 0f);
-            pose.parts[4].position = new Vec3(-0.25f, 0f, 0f);
-            pose.parts[5].position = new Vec3(0.25f, 0f, 0f);
+            pose.parts[Pose.TORSO].position = new Vec3(0f, 0.50f, 0f);
+            pose.parts[Pose.HEAD].position = new Vec3(0f, 1.30f, 0f);
+            pose.parts[Pose.ARM_L].position = new Vec3(-0.70f, 1.00f, 0f);
+            pose.parts[Pose.ARM_R].position = new Vec3(0.70f, 1.00f, 0f);
+            pose.parts[Pose.LEG_L].position = new Vec3(-0.25f, 0f, 0f);
+            pose.parts[Pose.LEG_R].position = new Vec3(0.25f, 0f, 0f);
             return pose;
         }
 

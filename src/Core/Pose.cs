@@ -7,12 +7,11 @@ public sealed class Pose
 {
     public const int TORSO = 0;
     public const int HEAD = 1;
-    public const int LEFT_ARM = 2;
-    public const int RIGHT_ARM = 3;
-    public const int LEFT_LEG = 4;
-    public const int RIGHT_LEG = 5;
+    public const int ARM_L = 2;
+    public const int ARM_R = 3;
+    public const int LEG_L = 4;
+    public const int LEG_R = 5;
     public const int PART_COUNT = 6;
-    public const int ARM_L = LEFT_ARM, ARM_R = RIGHT_ARM, LEG_L = LEFT_LEG, LEG_R = RIGHT_LEG;
 
     public static readonly string[] PART_NAMES =
         { "torso", "head", "leftArm", "rightArm", "leftLeg", "rightLeg" };
