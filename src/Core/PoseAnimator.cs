@@ -34,7 +34,7 @@ public sealed class PoseAnimator
     private static void TintAll(Pose pose, Pose.Tint tint)
     {
         // Each part gets its own copy, so later per-part edits do not alter the others.
-        for (int i = 0; i < 6; i++) pose.tints[i] = tint.Copy();
+        for (int i = 0; i < Pose.PART_COUNT; i++) pose.tints[i] = tint.Copy();
     }
 
     public void Reset()
@@ -217,8 +217,8 @@ public sealed class PoseAnimator
         {
             // FlipTimer runs down from 0.5. progress goes 0→1 and the angle goes 0→2π, one full
             // turn. At FlipTimer 0.25 the angle is π.
-            float progress = 1f - Mathf.Min(1f, sim.FlipTimer() / 0.5f);
-            pose.flipAngle = progress * 0.5f * 2f * TWO_PI;
+            float progress = 1f - Mathf.Min(1f, sim.FlipTimer() / K.PLAYER_ACROBATIC_FLIP_DURATION);
+            pose.flipAngle = progress * TWO_PI;
         }
 
         // ---- Attack states ----
@@ -381,7 +381,7 @@ public sealed class PoseAnimator
         {
             punchTimer = 0f;
             float progress = sim.ThrowProgress();
-            float angle = -2.670354f + progress * 3.1415927f;
+            float angle = -2.670354f + progress * FMath.PI;
             p[Pose.ARM_R].position = new Vec3(0.5f, 1.3f - 0.5f * progress, 0.2f + 0.8f * progress);
             p[Pose.ARM_R].rotation = new Vec3(angle, 0f, -0.2f);
             p[Pose.ARM_L].position = new Vec3(-0.5f, 1.2f - 0.5f * progress, 0.2f + 0.8f * progress);
@@ -397,7 +397,7 @@ public sealed class PoseAnimator
             punchTimer = 0f;
             float progress = sim.GrabProgress();
             // Reach peaks at 1.2 when progress is 0.5 and returns to 0 at the end.
-            float reach = FMath.Sin(progress * 3.1415927f) * 1.2f;
+            float reach = FMath.Sin(progress * FMath.PI) * 1.2f;
             p[Pose.ARM_R].position = new Vec3(0.4f, 1f, 0.5f + reach);
             p[Pose.ARM_R].rotation = new Vec3(-1.8707964f, 0f, -0.2f);
             p[Pose.ARM_L].position = new Vec3(-0.4f, 1f, 0.5f + reach);
@@ -440,18 +440,16 @@ public sealed class PoseAnimator
             p[Pose.ARM_R].rotation = new Vec3(-1.5707964f - inp.pitch, 0f, 0f);
             pose.tints[Pose.ARM_R] = new Pose.Tint(1f, 0f, 0f, ch * 1.5f, ch);
             float chargeTime = sim.ChargeTime();
-            const float BURN_PHASE = 7f;
-            const float AFTERGLOW_PHASE = 9f;
             // Checked from the latest phase down. From 9 s the whole body flashes at 6 Hz, from 7
             // s the arm flashes at 4 Hz, and after 1.5 s the arm pulses softly.
-            if (chargeTime >= AFTERGLOW_PHASE)
+            if (chargeTime >= K.OVERCHARGE_WARNING_TIME)
             {
-                float x = FMath.Sin(time * TWO_PI * 6f) > 0f ? 3f * 1f : 0.6f * 1f;
+                float x = FMath.Sin(time * TWO_PI * 6f) > 0f ? 3f : 0.6f;
                 TintAll(pose, new Pose.Tint(1f, 0f, 0f, x));
             }
-            else if (chargeTime >= BURN_PHASE)
+            else if (chargeTime >= K.CRITICAL_FIST_CHARGE_TIME)
             {
-                float x = FMath.Sin(time * TWO_PI * 4f) > 0f ? 2.2f * 1f : 0.8f * 1f;
+                float x = FMath.Sin(time * TWO_PI * 4f) > 0f ? 2.2f : 0.8f;
                 pose.tints[Pose.ARM_R] = new Pose.Tint(1f, 0f, 0f, x);
             }
             else if (chargeTime > 1.5f)
@@ -471,7 +469,7 @@ public sealed class PoseAnimator
             float smooth = burn * burn * (3f - 2f * burn);
             float burnCurve = FMath.Pow(burn, 2.45f);
             // From 10 s the legs spin continuously instead of swinging.
-            bool afterglow = charge >= 10f;
+            bool afterglow = charge >= K.OVERCHARGE_DASH_READY_TIME;
             float frequency = 1.35f + burnCurve * 34f;
             float cadence = time * (afterglow ? frequency * 1.35f : frequency);
             float amplitude = 0.07f + smooth * 0.98f;
@@ -549,15 +547,15 @@ public sealed class PoseAnimator
             bool overCharging = sim.IsOverchargeDashCharging() && sim.Charge() > 0f;
             if (sim.Charge() > 0f && !overCharging)
             {
-                if (chargeTime >= 7f && FMath.Sin(time * 4f * TWO_PI) > 0f)
+                if (chargeTime >= K.CRITICAL_FIST_CHARGE_TIME && FMath.Sin(time * 4f * TWO_PI) > 0f)
                     TintAll(pose, MakeTint(0xff0000, 1.8f));
-                if (chargeTime >= 9f && FMath.Sin(time * 10.5f * TWO_PI) > 0f)
+                if (chargeTime >= K.OVERCHARGE_WARNING_TIME && FMath.Sin(time * 10.5f * TWO_PI) > 0f)
                     TintAll(pose, MakeTint(0xff0000, 3f));
             }
             if (overCharging)
             {
                 float flash = Mathf.Abs(FMath.Sin(18f * time));
-                if (chargeTime >= 10f)
+                if (chargeTime >= K.OVERCHARGE_DASH_READY_TIME)
                 {
                     // Past 10 s a steady orange glow replaces the build-up tint.
                     TintAll(pose, new Pose.Tint(1f, 0.24f + 0.14f * flash, 0.04f, 0.95f + 0.55f * flash));
