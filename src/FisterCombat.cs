@@ -49,11 +49,11 @@ namespace BeltaLin
 
         internal void HandleEvents()
         {
-            int bounded = 0;
+            int rounds = 0;
             // Handlers can raise new events, so the queue is drained in rounds on a snapshot; the
             // cap of 64 rounds stops a handler that keeps re-queuing from looping forever, and
             // whatever is left after the cap is dropped.
-            while (owner.Sim.Events().Count > 0 && bounded++ < 64)
+            while (owner.Sim.Events().Count > 0 && rounds++ < 64)
             {
                 var events = new List<BeltaLin.Core.Event>(owner.Sim.Events());
                 owner.Sim.Events().Clear();
@@ -90,7 +90,7 @@ namespace BeltaLin
                 // Range covers one frame of travel at the dash speed (1/60 s) plus a margin, but
                 // never less than 1.35 scale; for example speed 60 at scale 1 gives max(1.35, 1 +
                 // 0.55) = 1.55.
-                float range = Mathf.Max(owner.Scale * 1.35f, owner.Sim.AirKickSpeed() * owner.Scale * 0.0166666675f + owner.Scale * 0.55f);
+                float range = Mathf.Max(owner.Scale * 1.35f, owner.Sim.AirKickSpeed() * owner.Scale * BeltaLin.Core.K.SIMULATION_DT + owner.Scale * 0.55f);
                 Rigidbody target;
                 Component creature;
                 Vector3 point;
@@ -120,7 +120,7 @@ namespace BeltaLin
                 // Same one-frame lookahead as the air kick but without a minimum; the affected and
                 // damagedCreatures sets, both filled by a hit (| does not short-circuit), stop a
                 // target from being hit twice in one dash.
-                float range = owner.Sim.OverchargeDashSpeed() * owner.Scale * 0.0166666675f + owner.Scale * 0.7f;
+                float range = owner.Sim.OverchargeDashSpeed() * owner.Scale * BeltaLin.Core.K.SIMULATION_DT + owner.Scale * 0.7f;
                 Rigidbody target;
                 Component creature;
                 Vector3 point;
@@ -145,8 +145,7 @@ namespace BeltaLin
                 return;
             }
 
-            Vector3 dir = owner.CameraForward;
-            dir = dir.normalized;
+            Vector3 dir = owner.CameraForward.normalized;
             Vector3 origin = owner.BodyCentre + Vector3.up * (owner.Scale * 0.9f);
             float range = owner.Scale * 192f;
             Rigidbody target;
@@ -199,8 +198,7 @@ namespace BeltaLin
                     lastAirKickCreature = null;
                     Rigidbody aimed;
                     Vector3 aimPoint;
-                    Vector3 kickDirection = FisterUnits.DirToUnity(e.direction);
-                    Vector3 aimDirection = kickDirection.normalized;
+                    Vector3 aimDirection = FisterUnits.DirToUnity(e.direction).normalized;
                     if (TryFindTarget(owner.BodyCentre, aimDirection, owner.Scale * 3f, owner.Scale * 0.75f, out aimed, out aimPoint))
                     {
                         owner.Sim.SetAirKickHomingTarget(true, FisterUnits.PosToSim(aimPoint, owner.Scale));
@@ -253,9 +251,7 @@ namespace BeltaLin
                 case BeltaLin.Core.EventType.GrabThrow:
                     if (grabbed != null)
                     {
-                        Vector3 throwDir = FisterUnits.DirToUnity(e.direction);
-                        Vector3 normalized = throwDir.normalized;
-                        Launch(grabbed, normalized * (e.value * owner.Scale));
+                        Launch(grabbed, FisterUnits.DirToUnity(e.direction).normalized * (e.value * owner.Scale));
                         grabbed = null;
                     }
                     break;
@@ -293,11 +289,10 @@ namespace BeltaLin
         {
             Vector3 direction = FisterUnits.DirToUnity(e.direction).normalized;
             float charge = Mathf.Clamp01(e.strength);
-            float punchStrength = charge;
             // e.kind 2 is a longer, wider punch that also launches 1.35 times harder and does 1.5
             // times the damage scale.
-            float range = owner.Scale * (e.kind == 2 ? 7.5f : 5.5f);
-            float radius = owner.Scale * (e.kind == 2 ? 0.8f : 0.6f);
+            float range = owner.Scale * (e.kind == BeltaLin.Core.Event.PUNCH_CRITICAL_DASH ? 7.5f : 5.5f);
+            float radius = owner.Scale * (e.kind == BeltaLin.Core.Event.PUNCH_CRITICAL_DASH ? 0.8f : 0.6f);
             // The cast starts slightly above the event position so it does not graze the floor.
             Vector3 origin = FisterUnits.PosToUnity(e.position, owner.Scale) + Vector3.up * (owner.Scale * 0.18f);
             Rigidbody target;
@@ -312,12 +307,12 @@ namespace BeltaLin
                 Vector3 velocity = direction * (launch * owner.Scale);
                 if (e.flag)
                     velocity.y = Mathf.Max(velocity.y, owner.Scale * (9f + 18f * charge));
-                if (e.kind == 2)
+                if (e.kind == BeltaLin.Core.Event.PUNCH_CRITICAL_DASH)
                     velocity *= 1.35f;
                 // Damage scale runs 0.75 to 2 with charge, and is then multiplied by 1.5 for kind
                 // 2 and 2 for a critical, for up to 6 before DamageCreature clamps it to 5.
                 float hitScale = 0.75f + charge * 1.25f;
-                if (e.kind == 2)
+                if (e.kind == BeltaLin.Core.Event.PUNCH_CRITICAL_DASH)
                     hitScale *= 1.5f;
                 if (e.critical)
                     hitScale *= 2f;
@@ -327,7 +322,7 @@ namespace BeltaLin
                 if (e.critical) FisterAudio.Play("criticalhit", hitPoint);
                 if (e.flag && hitPoint.y > owner.BodyCentre.y + owner.Scale * 0.5f)
                     FisterAudio.Play("successful-100-punch", hitPoint);
-                if (punchStrength >= 0.95f)
+                if (charge >= 0.95f)
                     owner.Sim.GrantInstantPunchCharge();
                 owner.Animator.TriggerImpactFrame(0.07f);
             }
@@ -335,7 +330,7 @@ namespace BeltaLin
             {
                 float pitch = Mathf.Max((0.5f + 0.5f * charge) * 0.6f, Mathf.Min(1f, 0.3f + 0.45f * charge));
                 FisterAudio.Play("crack", wallHit.point, pitch);
-                owner.Sim.ApplyWallPunchRecoil(punchStrength);
+                owner.Sim.ApplyWallPunchRecoil(charge);
                 owner.Animator.TriggerImpactFrame(0.045f);
             }
         }

@@ -9,7 +9,6 @@ namespace BeltaLin
 {
     internal sealed class FisterController : MonoBehaviour
     {
-        private const float SimulationDt = 1f / 60f;
         private const float CameraDistance = 6f;
         private const float CameraTargetHeight = 1.45f;
         private const float InteractionHeadHeight = 1.45f;
@@ -37,7 +36,7 @@ namespace BeltaLin
             }
         }
 
-        internal Vector3 BodyCentre => Feet + Vector3.up * (0.8f * scale);
+        internal Vector3 BodyCentre => Feet + Vector3.up * (FisterUnits.BodyCentre * scale);
 
         internal Vector3 CameraForward
         {
@@ -402,10 +401,10 @@ namespace BeltaLin
                 // For example, a 0.02 s fixed step runs one tick and carries about 0.0033 s, so
                 // every fifth or sixth call runs two ticks. The small epsilon keeps float drift
                 // from skipping a tick that is due.
-                while (accumulator >= SimulationDt - 0.000001f && steps < 4)
+                while (accumulator >= K.SIMULATION_DT - 0.000001f && steps < 4)
                 {
                     SimTick();
-                    accumulator -= SimulationDt;
+                    accumulator -= K.SIMULATION_DT;
                     steps++;
                 }
 
@@ -499,7 +498,7 @@ namespace BeltaLin
 
         private void SimTick()
         {
-            clock += SimulationDt;
+            clock += K.SIMULATION_DT;
             Vector2 move = movement.Input;
             bool inputAllowed = player != null && !player.BlockInputs;
             BeltaLin.Core.Input input = buttons.ToInput(yaw, pitch, move.x, move.y, inputAllowed);
@@ -541,7 +540,7 @@ namespace BeltaLin
             Vector3 feet = Feet;
             env.position = FisterUnits.BodyCentreFromFeet(feet, scale);
             env.dead = player != null && player.Vitals != null && player.Vitals.Health <= 0;
-            env.gravity = -9.82f;
+            env.gravity = K.DEFAULT_GRAVITY;
 
             float probeR = Mathf.Max(0.05f,
                 capsule.radius * Mathf.Max(capsule.transform.lossyScale.x,
@@ -607,7 +606,7 @@ namespace BeltaLin
                 Vector3 dir = worldVelocity.normalized;
                 // The sweep covers two ticks of travel plus 0.05 m. At speed 6 and scale 1 that is
                 // 6 × 2/60 + 0.05 = 0.25 m.
-                float stride = speed * scale * SimulationDt * 2f + 0.05f;
+                float stride = speed * scale * K.SIMULATION_DT * 2f + 0.05f;
 
                 Vector3 origin = capsule.transform.TransformPoint(capsule.center);
                 float halfSeg = Mathf.Max(0f, capsule.height * 0.5f - capsule.radius) *
@@ -648,16 +647,16 @@ namespace BeltaLin
                 {
                     // This is true for normals whose vertical part is under 0.7, meaning faces
                     // steeper than roughly 45°.
-                    bool walkable = Mathf.Abs(primary.normal.y) < 0.7f;
+                    bool steep = Mathf.Abs(primary.normal.y) < 0.7f;
                     // Do not classify a grounded upward ramp as a wall; the normal gate keeps
                     // grounded slopes passable while rejecting downward-facing or airborne cases.
                     bool grounded = env.groundSupport || sim.IsGrounded();
                     // An upward-facing hit counts as passable slope only while grounded and while
                     // the climb rate is at most half the horizontal speed (plus 0.01).
-                    bool walkableSlope = !walkable && primary.normal.y > 0f && grounded &&
+                    bool walkableSlope = !steep && primary.normal.y > 0f && grounded &&
                                           worldVelocity.y <= 0.5f *
                                           new Vector2(worldVelocity.x, worldVelocity.z).magnitude + 0.01f;
-                    if (!walkableSlope && walkable && grounded)
+                    if (!walkableSlope && steep && grounded)
                     {
                         // Grounded curb/ledge assist: both the test below and the later vertical
                         // lift use StepHeight * scale.
@@ -779,7 +778,7 @@ namespace BeltaLin
             }
         }
 
-        private static void SetBacking(System.Reflection.FieldInfo field, object target, object value)
+        private static void SetBacking(FieldInfo field, object target, object value)
         {
             if (field != null && target != null)
             {
@@ -832,7 +831,7 @@ namespace BeltaLin
             // The amount is scaled by maxHealth / 200. With maxHealth 100, an amount of 10 becomes
             // 10 × 0.5 = 5 vanilla damage. Mathf.Max(1, ...) keeps the factor above zero, and
             // anything that rounds to 0 is dropped.
-            float healthUnits = Mathf.Max(1, maxHealth) / 200f;
+            float healthUnits = Mathf.Max(1, maxHealth) / K.BASE_HEALTH;
             int vanillaDamage = Mathf.RoundToInt(amount * healthUnits);
             if (vanillaDamage <= 0)
             {
@@ -859,7 +858,7 @@ namespace BeltaLin
 
             if (sim.IsParrying())
             {
-                sim.MarkParrySuccessful(0);
+                sim.MarkParrySuccessful(BeltaLin.Core.Event.PARRY_STANDING);
                 animator.TriggerImpactFrame(0.08f);
                 // Events are handled right away so the parry response plays in the same frame as
                 // the hit.
@@ -882,7 +881,7 @@ namespace BeltaLin
             {
                 if (sim.IsParrying())
                 {
-                    sim.MarkParrySuccessful(0);
+                    sim.MarkParrySuccessful(BeltaLin.Core.Event.PARRY_STANDING);
                     animator.TriggerImpactFrame(0.08f);
                     combat.HandleEvents();
                 }
@@ -940,7 +939,7 @@ namespace BeltaLin
                 poseInput.hasGround = lastEnvironment.groundSupport;
                 // Ground height is taken from the body centre minus 0.8 sim units, the same centre
                 // offset that BodyCentre uses.
-                poseInput.groundZ = lastEnvironment.position.z - 0.8f;
+                poseInput.groundZ = lastEnvironment.position.z - FisterUnits.BodyCentre;
                 // Only near-vertical contacts (|z| < 0.7 in sim space) are passed to the animator
                 // as walls.
                 poseInput.hasWall = lastEnvironment.contact &&

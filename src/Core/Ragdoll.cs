@@ -1,5 +1,4 @@
 using System;
-using UnityEngine;
 
 namespace BeltaLin.Core;
 
@@ -231,6 +230,6 @@ public sealed class Ragdoll
         public bool airborne=true,hasGround,hasWall;
         public float groundZ;
         public Vec3 wallPoint=new Vec3(),wallNormal=new Vec3();
-        public float gravity=-9.82f;
+        public float gravity=K.DEFAULT_GRAVITY;
     }
 }
