@@ -876,7 +876,7 @@ namespace BeltaLin.Core
 
         void Punch()
         {
-            const float boundedGroundPunchHorizontalBoost = 1.06f;
+            const float groundPunchHopSpeedScale = 1.06f;
             // These values are saved before any state changes so the event and hop below use the
             // values at release.
             lastPunchStrength = charge; lastChargeTime = chargeTime; lastPunchSprintTimer = sprintChargeTimer;
@@ -931,7 +931,7 @@ namespace BeltaLin.Core
             if (strength >= 1f && pitch <= -0.5f && IsGroundedForAction(0.12f) && !launchedRocket)
             {
                 float currentHorizontal = FMath.Hypot(vel.x, vel.y);
-                float launchSpeed = currentHorizontal * boundedGroundPunchHorizontalBoost + 1f;
+                float launchSpeed = currentHorizontal * groundPunchHopSpeedScale + 1f;
                 float inputLength = FMath.Hypot(input.moveX, input.moveY);
                 Vec3 directionForVelocity = currentHorizontal > 0.1f ? new Vec3(vel.x / currentHorizontal, vel.y / currentHorizontal, 0f) : direction;
                 if (inputLength > 0.01f)
@@ -965,12 +965,12 @@ namespace BeltaLin.Core
 
         public void OnHitByAttack(float strength, Vec3 impulseVelocity)
         {
-            const float minimumHitInputFraction = 0.25f;
+            const float minimumKnockbackFraction = 0.25f;
             if (IsInvulnerable()) return;
             ClearNormalPunchCharge(); ClearSelfParryInstantCharge(); vel.AddLocal(impulseVelocity);
             // Knockback lasts 0.4 × (0.25 + 0.75 × strength): 0.1 s at strength 0 and 0.4 s at
             // strength 1.
-            knockbackTimer = Math.Max(knockbackTimer, K.KNOCKBACK_DURATION * (minimumHitInputFraction + (1f - minimumHitInputFraction) * FMath.Clamp01(strength)));
+            knockbackTimer = Math.Max(knockbackTimer, K.KNOCKBACK_DURATION * (minimumKnockbackFraction + (1f - minimumKnockbackFraction) * FMath.Clamp01(strength)));
             if (isGrabbing || isHoldingGrabbed) EndGrab(true);
         }
         void StartCriticalDash(Vec3 forward, float speed, float duration)
@@ -1294,7 +1294,7 @@ namespace BeltaLin.Core
                     {
                         overchargeDashImpactParryTimer = 0f;
                         overchargeDashDir = overchargeDashDir.Neg();
-                        overchargeDashSpeed *= 2f; overchargeDashMegaBoostActive = true; overchargeDashMegaBoostInputConsumed = true;
+                        overchargeDashSpeed *= megaBoostSpeedMultiplier; overchargeDashMegaBoostActive = true; overchargeDashMegaBoostInputConsumed = true;
                         parryCooldown = 0f; GrantInstantPunchCharge(); Emit(EventType.ParrySuccess, 0f, 0f, false, Event.PARRY_SURFACE);
                         Emit(EventType.RailingMegaBoost, 0f, overchargeDashSpeed, false, 0);
                     }
@@ -1465,9 +1465,9 @@ namespace BeltaLin.Core
 
         public void OnRocketAscentParried(Vec3 away)
         {
-            const float rocketReturnDeficitVelocity = 34.72222f;
+            const float parriedAscentPushSpeed = 34.72222f;
             isRocketPunchAscending = false;
-            vel.AddLocal(away.Mul(rocketReturnDeficitVelocity));
+            vel.AddLocal(away.Mul(parriedAscentPushSpeed));
         }
 
         void StartGrabLunge()
