@@ -315,12 +315,12 @@ namespace BeltaLin.Core
             // The sequence numbers are compared as unsigned values. A higher number adds the
             // difference to the queue, capped at 12; for example, going from 5 to 8 queues 3 more
             // taps. A lower number clears the queue instead of replaying anything.
-            if (unchecked((uint)aInput.tapPunchSeq) > unchecked((uint)lastTapPunchSeq))
+            if ((uint)aInput.tapPunchSeq > (uint)lastTapPunchSeq)
             {
                 int delta = aInput.tapPunchSeq - lastTapPunchSeq;
                 pendingTapPunchCount = Math.Min(K.MAX_BUFFERED_TAP_PUNCHES, pendingTapPunchCount + delta);
             }
-            else if (unchecked((uint)aInput.tapPunchSeq) < unchecked((uint)lastTapPunchSeq)) { pendingTapPunchCount = 0; }
+            else if ((uint)aInput.tapPunchSeq < (uint)lastTapPunchSeq) { pendingTapPunchCount = 0; }
             lastTapPunchSeq = aInput.tapPunchSeq;
 
             if (env.dead)
