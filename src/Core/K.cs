@@ -67,8 +67,7 @@ public sealed class K
     public const float WALL_PUNCH_RECOIL_IMPULSE = 400f;
 
     /// <summary>
-    /// Lies between the overcharge warning threshold and MAX_CHARGE_TIME only in the sense that it
-    /// is larger than the latter; 7 s is short of the 9 s warning.
+    /// Above MAX_CHARGE_TIME and short of the 9 s OVERCHARGE_WARNING_TIME.
     /// </summary>
     public const float CRITICAL_FIST_CHARGE_TIME = 7f;
     public const float CRITICAL_IMPULSE_MULTIPLIER = 10f;

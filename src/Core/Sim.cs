@@ -1258,7 +1258,6 @@ namespace BeltaLin.Core
             }
             if (isOverchargeDashing)
             {
-                const float impactParryWindowSeconds = 0.16f;
                 const float megaBoostSpeedMultiplier = 2f;
                 // Holding parry alone for 1 s doubles the dash speed once per dash.
                 if (input.parrying && !input.charging && !input.grabbing && !overchargeDashMegaBoostInputConsumed)
@@ -1273,7 +1272,7 @@ namespace BeltaLin.Core
                 else if (!input.parrying) overchargeDashMegaBoostInputTime = 0f;
                 // A fresh parry press opens a 0.16 s window in which hitting a wall reverses the
                 // dash instead of bouncing.
-                if (input.parrying && !previousParryInput) overchargeDashImpactParryTimer = impactParryWindowSeconds;
+                if (input.parrying && !previousParryInput) overchargeDashImpactParryTimer = K.SURFACE_PARRY_WINDOW;
                 if (!overchargeDashMegaBoostActive)
                 {
                     float currentYaw = FMath.Atan2(overchargeDashDir.x, overchargeDashDir.y);
